@@ -1,0 +1,7 @@
+namespace ElbeZo_Office_Plugin_Library.Model
+{
+    public class Photo : VPObject
+    {
+        public string ImagePath { get; set; }
+    }
+}
