@@ -20,7 +20,7 @@ namespace ElbeZoServer
                 File.Delete(file);
             _db = new SqliteConnection("Data Source=" + file);
             _db.Open();
-            foreach (var table in JObject.Parse(File.ReadAllText(seedFile)).Properties())
+            foreach (var table in JObject.Parse(File.ReadAllText(seedFile)).Properties().Where(p => p.Value.Type == JTokenType.Object))
             {
                 var columns = table.Value["Columns"].Select(c => (string)c).ToList();
                 var rows = (JArray)table.Value["Rows"];
