@@ -185,17 +185,10 @@ namespace ElbeZo_Office_Plugin_Library.Synchronization
             return "[" + identifier.Replace("]", "]]") + "]";
         }
 
-        private static string Literal(string value)
-        {
-            return long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var number)
-                ? number.ToString(CultureInfo.InvariantCulture)
-                : TypeConversion.SqlConvertString(value);
-        }
-
         private static int WriteLocal(string table, string keyField, string keyValue, string fieldName, string stored)
         {
             return SqlCeHelper._ExecNonQuery("UPDATE " + Name(table) + " SET " + Name(fieldName) + " = " + TypeConversion.SqlConvertString(stored) +
-                                             " WHERE " + Name(keyField) + " = " + Literal(keyValue));
+                                             " WHERE " + Name(keyField) + " = " + FieldFactory.Literal(keyValue));
         }
 
         private static void EnsureQueue()
