@@ -87,7 +87,7 @@ namespace TalvaVex.Tests
         [Theory]
         [InlineData("1,250,000", "1250000", "Number", "Number", "en-AU", false)]
         [InlineData("$1,250,000.00", "1250000", "Currency", "Number", "en-AU", false)]
-        [InlineData("1.250.000,50 €", "1250000,5", "Currency", "Number", "de-DE", false)]
+        [InlineData("1.250.000,50 €", "1250000.5", "Currency", "Number", "de-DE", false)]
         [InlineData("1,250,001", "1250000", "Number", "Number", "en-AU", true)]
         [InlineData("12.5%", "0.125", "Percentage", "Number", "en-AU", false)]
         [InlineData("12 Mar 2024", "2024-03-12", "Date", "Date", "en-AU", false)]

@@ -92,7 +92,8 @@ namespace TalvaVex.Tests
         [InlineData("IsMasterUser", "Values|Address|Secret|Inspected")]
         public void TreeHoldsTabsRecordsAndTheFieldsTheUserMaySee(string userType, string general)
         {
-            Sql("DELETE FROM Users", "INSERT INTO Users (UserName, UserType, ValuerID) VALUES ('tester', '" + userType + "', 1)");
+            Sql("DELETE FROM Users", "INSERT INTO Users (UserName, UserType, ValuerID) VALUES ('other', 'IsMasterUser', 0), ("
+                + TypeConversion.SqlConvertString(Settings.GetSettingItem("UserName")) + ", '" + userType + "', 1)");
             var tree = new TreeBuilder(Job).BuildTree(9351);
 
             Assert.Equal("Cover|General|Units", Labels(tree.RootNode));

@@ -175,6 +175,20 @@ namespace TalvaVex.Tests
         }
 
         [Fact]
+        public void ValueFromTheHubIsStoredInTheFieldsExtendedTable()
+        {
+            SqlCeHelper._ExecNonQuery("CREATE TABLE IF NOT EXISTS Valuations2 (JobID INTEGER, Tenure TEXT)");
+            SqlCeHelper._ExecNonQuery("DELETE FROM Valuations2");
+            SqlCeHelper._ExecNonQuery("INSERT INTO Valuations2 (JobID) VALUES (8)");
+            SqlCeHelper._ExecNonQuery("DELETE FROM Fields WHERE FieldName = 'Tenure'");
+            SqlCeHelper._ExecNonQuery("INSERT INTO Fields (FieldID, [Table], FieldName, DataType, ExtendedTableName) VALUES (301, 'Valuations', 'Tenure', 'Text', 'Valuations2')");
+
+            new BusClient().ValuesUpdated(new UpdateValueData { TableName = "Valuations", KeyValue = "8", FieldName = "Tenure", DataType = "Text", Value = "Freehold" });
+
+            Assert.Equal("Freehold", Local("Tenure", "Valuations2"));
+        }
+
+        [Fact]
         public void RecordAddedGetsItsKeyAndARowMarkedDRemovesIt()
         {
             var ds = new DataSet();

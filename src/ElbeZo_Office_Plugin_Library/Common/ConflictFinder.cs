@@ -13,7 +13,7 @@ namespace ElbeZo_Office_Plugin_Library.Common
     {
         private readonly List<KeyValuePair<FieldBase, string>> _conflicts = new List<KeyValuePair<FieldBase, string>>();
 
-        /// <summary>Compares by the field's data type: numbers in the card culture, dates as dates, booleans as
+        /// <summary>Compares by the field's data type: numbers (the document's in the card culture), dates as dates, booleans as
         /// booleans, anything else as trimmed text.</summary>
         public static bool IsConflict(string docText, string storedValue, FieldBase field, string cardMode)
         {
@@ -82,9 +82,11 @@ namespace ElbeZo_Office_Plugin_Library.Common
             return storedWins;
         }
 
+        // the stored side is kept invariantly (BackgroundUpdate), the document side is written in the card culture
         private static bool IsNumberConflict(string doc, string stored, string cardMode)
         {
-            if (Essential.TryParseCardNumber(doc, cardMode, out var docNumber) && Essential.TryParseCardNumber(stored, cardMode, out var storedNumber))
+            if (Essential.TryParseCardNumber(doc, cardMode, out var docNumber)
+                && decimal.TryParse(stored, NumberStyles.Number | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out var storedNumber))
             {
                 return docNumber != storedNumber;
             }

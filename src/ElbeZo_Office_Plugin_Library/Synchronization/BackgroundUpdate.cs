@@ -139,8 +139,13 @@ namespace ElbeZo_Office_Plugin_Library.Synchronization
         internal static void StoreReceived(UpdateValueData data)
         {
             var table = DataSetHelper.GetRealTableName(data.TableName);
+            var keyField = DataSetHelper.GetKeyFieldName(table);
+            var extended = SqlCeHelper._ReadOne("SELECT TOP 1 ExtendedTableName FROM Fields WHERE [Table] = " + TypeConversion.SqlConvertString(table) +
+                                                " AND FieldName = " + TypeConversion.SqlConvertString(data.FieldName));
+            if (extended != null && Utils.ConvertToString(extended[0]).Length > 0)
+                table = Utils.ConvertToString(extended[0]);
             if (TryNormalize(data.Value, "", data.DataType, out var stored) && SqlCeHelper.HasTable(table))
-                WriteLocal(table, DataSetHelper.GetKeyFieldName(table), data.KeyValue, data.FieldName, stored);
+                WriteLocal(table, keyField, data.KeyValue, data.FieldName, stored);
         }
 
         // The value in the form the databases keep: dates yyyy-MM-dd, numbers invariant, check boxes True/False; null for empty.

@@ -15,6 +15,7 @@ using ElbeZo_Office_Plugin_Library.Properties;
 using ElbeZo_Office_Plugin_Library.RemoteSync;
 using ElbeZo_Office_Plugin_Library.Synchronization;
 using ElbeZo_Office_Plugin_Library.UI.CredentialWindow;
+using ElbeZo_Office_Plugin_Library.UI.TreePanel;
 
 namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
 {
@@ -97,14 +98,7 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
         }
 
         /// <summary>The signed-in user's type (IsMasterUser, IsAdmin, IsValuer), "" before the first Refresh.</summary>
-        public string LoginUserType
-        {
-            get
-            {
-                var row = SqlCeHelper._ReadOne("SELECT TOP 1 UserType FROM Users WHERE UserName = " + TypeConversion.SqlConvertString(Settings.GetSettingItem("UserName")));
-                return row == null ? "" : Utils.ConvertToString(row[0]);
-            }
-        }
+        public string LoginUserType => new TreeBuilder(null).GetUserType();
 
         private static CultureInfo Culture => CultureInfo.DefaultThreadCurrentUICulture ?? CultureInfo.CurrentUICulture;
 

@@ -22,7 +22,7 @@ namespace ElbeZo_Office_Plugin_Library.UI.TreePanel
         /// <summary>The signed-in user's type (IsMasterUser, IsAdmin, IsValuer), "" when unknown.</summary>
         public string GetUserType()
         {
-            var row = SqlCeHelper._ReadOne("SELECT TOP 1 UserType FROM Users");
+            var row = SqlCeHelper._ReadOne("SELECT TOP 1 UserType FROM Users WHERE UserName = " + TypeConversion.SqlConvertString(Settings.GetSettingItem("UserName")));
             return row == null ? "" : Utils.ConvertToString(row[0]);
         }
 
