@@ -10,14 +10,10 @@ using Microsoft.Office.Core;
 using Microsoft.Office.Interop.Excel;
 using Microsoft.Office.Tools;
 using Microsoft.AspNet.SignalR.Client;
-using Software;
-using Software.MenuSystem.Actions.SimplePopup;
 using TalvaVex.Common;
 using ElbeZo_Office_Plugin_Library.Common;
-using ElbeZo_Office_Plugin_Library.Controller;
 using ElbeZo_Office_Plugin_Library.Model;
 using ElbeZo_Office_Plugin_Library.Synchronization;
-using DataSet = ElbeZo_Office_Plugin_Library.Model.DataSet;
 using Settings = ElbeZo_Office_Plugin_Library.Common.Settings;
 using Task = System.Threading.Tasks.Task;
 
@@ -25,7 +21,7 @@ namespace TalvaVex
 {
     public sealed partial class ThisAddIn : AddInBase, IOfficePlugin
     {
-        private async Task UpdateField(string rangeName, string cellValue, string[] tagArray, bool isOADate, string jobId,
+        private async Task UpdateField(string jobId, string rangeName, string[] tagArray, string cellValue, bool isOADate,
             bool instant, bool updateStatus)
         {
             if (rangeName.Contains("AF."))
@@ -251,7 +247,7 @@ namespace TalvaVex
 
         private async void Application_SheetSelectionChange(object sh, Range targetRange)
         {
-            var s = new State(this, targetRange);
+            var s = new SelectionChangeContext(this, targetRange);
             if (Common.DocumentHelper.GetSkipAllElbeZoEvents(Application.ActiveWorkbook))
                 return;
             Worksheet worksheet = (Worksheet) sh;
@@ -270,7 +266,7 @@ namespace TalvaVex
                 return;
 
             var timer = new DebugTimer("Cell selection chage");
-            ProcessSelectionChange(ref s);
+            SelectFieldForRange(ref s);
             timer.Stop();
         }
     }

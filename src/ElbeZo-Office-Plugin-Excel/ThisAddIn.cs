@@ -14,7 +14,6 @@ using System.Windows;
 using Microsoft.AspNet.SignalR.Client;
 using Microsoft.Office.Interop.Excel;
 using TalvaVex.Common;
-using TalvaVex.RibbonSupport;
 using ElbeZo_Office_Plugin_Library.Common;
 using ElbeZo_Office_Plugin_Library.Model;
 using ElbeZo_Office_Plugin_Library.Properties;

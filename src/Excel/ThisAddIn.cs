@@ -1,4 +1,3 @@
-using ElbeZo.Office.Plugin.Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,12 +12,10 @@ using ElbeZo_Office_Plugin_Library.UI;
 using ElbeZo_Office_Plugin_Library.UI.TreePanel;
 using TalvaVex.Common;
 using System.Windows.Forms;
-using ElbeZo_Office_Plugin_Library.Http;
 using Prism.Events;
 using ElbeZo_Office_Plugin_Library.UI.ViewModel;
 using ElbeZo_Office_Plugin_Library.UI.CredentialWindow;
 using TalvaVex.Models;
-using ElbeZo_Office_Plugin_Library.Common.UI;
 
 namespace TalvaVex
 {
@@ -301,7 +298,7 @@ namespace TalvaVex
                             this.SetCellValue(item.JobID, item.Table, item.KeyId, item.FieldName, item.Value, true);
                         }
 
-                        this.AppWindowActive(workbook, this.Application.ActiveWindow);
+                        this.Application_WindowActivate(workbook, this.Application.ActiveWindow);
                     }
 
                 }

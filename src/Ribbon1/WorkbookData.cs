@@ -6,7 +6,6 @@ using TalvaVex.Models;
 using ElbeZo_Office_Plugin_Library.Common;
 using ElbeZo_Office_Plugin_Library.Model;
 using ElbeZo_Office_Plugin_Library.UI.EditPanel.ViewModel;
-using ElbeZo_Office_Plugin_Library.UI.PreviewPanel;
 using ElbeZo_Office_Plugin_Library.UI.ViewModel;
 using System.Windows.Forms;
 using Excel = Microsoft.Office.Interop.Excel;
@@ -25,6 +24,9 @@ namespace TalvaVex.Common
         public EditorModel EditorModel { get; set; }
 
         public EditPanelVM EditPanelVM { get; set; }
+        public Microsoft.Office.Tools.CustomTaskPane LeftTaskPane { get; set; }
+        public Microsoft.Office.Tools.CustomTaskPane RightTaskPane { get; set; }
+        public Microsoft.Office.Core.CommandBar cb;
         public Dictionary<string, string> NamedRangeValues { get; set; } = new Dictionary<string, string>();
         public Dictionary<string, RangeData> SelectedRanges { get; set; } = new Dictionary<string, RangeData>(); // This dictionary is to store selected ranges against their query ids. It is important as the same range can be the result of more than one query. For example, the Date field shown at the top of every value reports appears for a customer and for each item in the report. Therefore, the Date field range is result of Customer query as well as each of all items queries.
         public Dictionary<string, Excel.Range> ExcelChunks { get; set; } = new Dictionary<string, Excel.Range>();

@@ -13,19 +13,13 @@ using Microsoft.AspNet.SignalR.Client;
 using Microsoft.Office.Interop.Excel;
 using stdole;
 using TalvaVex.Common;
-using ValuePRO_Office_Plugin_Library;
-using ValuePRO_Office_Plugin_Library.Common;
-using ValuePRO_Office_Plugin_Library.EF;
-using ValuePRO_Office_Plugin_Library.Interface;
-using ValuePRO_Office_Plugin_Library.Model;
-using ValuePRO_Office_Plugin_Library.Repository;
-using ValuePRO_Office_Plugin_Library.UI;
-using ValuePRO_Office_Plugin_Library.UI.EditPanel.ViewModel;
-using ValuePRO_Office_Plugin_Library.UI.TreePanel.Model;
-using ValuePRO_Office_Plugin_Library.UI.TreePanel.View;
-using ValuePRO_Office_Plugin_Library.UI.TreePanel.ViewModel;
+using ElbeZo_Office_Plugin_Library.Common;
+using ElbeZo_Office_Plugin_Library.Model;
+using ElbeZo_Office_Plugin_Library.UI;
+using ElbeZo_Office_Plugin_Library.UI.EditPanel.ViewModel;
+using ElbeZo_Office_Plugin_Library.UI.TreePanel.Model;
 using Application = Microsoft.Office.Interop.Excel.Application;
-using Extensions = ValuePRO_Office_Plugin_Library.Common.Extensions;
+using Extensions = ElbeZo_Office_Plugin_Library.Common.Extensions;
 
 #endregion
 
@@ -348,7 +342,7 @@ namespace TalvaVex
                 }
             }
 
-            if (wbData.WorksheetTracker.Update(aSheet) == VpWorksheetTracker.UpdateResult.NotHandled)
+            if (wbData.WorksheetTracker.Update(aSheet) == WorksheetDimensionChange.None)
             {
                 if (TargetRange.Rows.Count != aSheet.Rows.Count && TargetRange.Columns.Count != aSheet.Columns.Count)
                 {
@@ -428,9 +422,9 @@ namespace TalvaVex
                                     docText = Convert.ToString(range.Value2 ?? "");
                                 }
 
-                                ValidateNUpdate(jobID, key, parts, docText, true, false, true).Wait();
+                                UpdateField(jobID, key, parts, docText, true, false, true).Wait();
                                 
-                                ProcessInWords(parts[5], workbook, docText, false, true).Wait();
+                                UpdateInWordsField(parts[5], workbook, docText, false, true).Wait();
                                 var f = field.AssociatedInWordsField;
                                 if (f != null)
                                 {
@@ -467,7 +461,7 @@ namespace TalvaVex
 
         private async void CurrentExcelDoc_SheetSelectionChange(object sh, Range targetRange)
         {
-            if (TalvaVex.Common.DocumentHelper.GetSkipAllValuePROEvents(Application.ActiveWorkbook))
+            if (TalvaVex.Common.DocumentHelper.GetSkipAllElbeZoEvents(Application.ActiveWorkbook))
             {
                 return;
             }
@@ -492,48 +486,9 @@ namespace TalvaVex
             }
             var timer = new DebugTimer("Cell selection chage");
             
-            ChangeSheet(ref targetRange, oSheet, jobID, reportTemplateID);
+            var available = new SelectionChangeContext(this, targetRange) { jobID = jobID, reportTemplateID = reportTemplateID };
+            SelectFieldForRange(ref available);
             timer.Stop();
-        }
-
-        /// <summary>
-        /// Called on event Worksheet.Calculate
-        /// </summary>
-        /// <param name="sh">object for Excel.Worksheet</param>
-        public async void CurrentExcelDoc_SheetCalculate(object sh)
-        {
-            selectionChange++;
-            var selectionStatus = selectionChange;
-
-            await Task.Delay(200);
-
-            if (selectionStatus != selectionChange)
-            {
-                return;
-            }
-
-            var oSheet = (Worksheet)sh;
-            var oBook = Application.ActiveWorkbook;
-            var jobID = oBook.ReadDocumentProperty("JobID");
-            var reportTemplateID = oBook.ReadDocumentProperty("ReportTemplateID");
-
-            if (jobID == null || reportTemplateID == null)
-            {
-                return;
-            }
-            using (var vpdbEntities = new VpDbEntities(jobID))
-            {
-                IRepository<Stack> ltReportVersionClosed = new StackRepository(vpdbEntities, jobID);
-                var version = ltReportVersionClosed.SingleOrDefault(p => p.Name == "LT_Report_Version_Closed");
-                if (version != null)
-                {
-                    ChangeSheet(oSheet, version.Value);
-                }
-                else
-                {
-                    ChangeSheet(oSheet);
-                }
-            }
         }
     }
 }

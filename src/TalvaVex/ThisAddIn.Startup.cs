@@ -14,27 +14,14 @@ using Office = Microsoft.Office.Core;
 using Aspose.Cells.Properties;
 using Microsoft.Office.Tools;
 using TalvaVex.Common;
-using TalvaVex.Model;
-using TalvaVex.UI;
 using ElbeZo_Office_Plugin_Library.Common;
 using ElbeZo_Office_Plugin_Library.Model;
 using ElbeZo_Office_Plugin_Library.UI;
-using ElbeZo_Office_Plugin_Library.UI.EditPanel.ViewModel.EditorFields;
 using static ElbeZo_Office_Plugin_Library.Common.TagReplacer;
 using ElbeZo_Office_Plugin_Library.UI.EditPanel.ViewModel;
 using MSClipboard = System.Windows.Forms.Clipboard;
 using System.Windows.Forms;
-using TalvaVex.Common.Helpers;
-using TalvaVex.UI.Dialogs.FieldList.ViewModel;
-using Prism.Events;
-using ElbeZo_Office_Plugin_Library.Common.Helpers;
 using ElbeZo_Office_Plugin_Library.UI.Dialogs.ShowError.View;
-using ElbeZo_Office_Plugin_Library.Common.Interfaces;
-using TalvaVex.UI.Fields;
-using TalvaVex.UI.Fields.Abstract;
-using TalvaVex.UI.Fields.Decorators;
-using TalvaVex.UI.Fields.Decorators.EOI;
-using ElbeZo_Office_Plugin_Library.Common.Hubs;
 
 
 namespace TalvaVex {
@@ -71,18 +58,18 @@ namespace TalvaVex {
 
                 if (datatype == "Date" || datatype == "DateTime" || datatype == "ExactDateTime")
                 {
-                    Task t = ValidateNUpdate(jobID, cellName, inTag, cell.Value2.ToString(), true, instant, updateStatus);
+                    Task t = UpdateField(jobID, cellName, inTag, cell.Value2.ToString(), true, instant, updateStatus);
                     if (!instant) // always wait for non background task
                         t.Wait();
                 }
                 else
                 {
-                    Task t = ValidateNUpdate(jobID, cellName, inTag, cur_val, true, instant, updateStatus);
+                    Task t = UpdateField(jobID, cellName, inTag, cur_val, true, instant, updateStatus);
                     if (!instant) // always wait for non background task
                         t.Wait();
                 }
 
-                Task t1 = ProcessInWords(inTag[5], workbook, cur_val, instant, updateStatus);
+                Task t1 = UpdateInWordsField(inTag[5], workbook, cur_val, instant, updateStatus);
                 if (!instant) // always wait for non background task
                     t1.Wait();
                 return cur_val;
@@ -101,7 +88,7 @@ namespace TalvaVex {
 
         public void DocumentOpen(Excel.Workbook workbook, bool getJobs = false)
         {
-            RunOpenDocument(workbook, getJobs);
+            InitAddInAsync(workbook, getJobs);
         }
 
         public void UpdateStatusBar(string status) => Application.StatusBar = status;

@@ -255,7 +255,7 @@ namespace TalvaVex
             try
             {
                 RenderDataSetLoaderMin.LoadRenderFile(filename);
-                AppWindowActive((dynamic)Application.ActiveWorkbook, (dynamic)Application.ActiveWindow);
+                Application_WindowActivate((dynamic)Application.ActiveWorkbook, (dynamic)Application.ActiveWindow);
             }
             catch
             {

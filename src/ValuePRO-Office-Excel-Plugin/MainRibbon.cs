@@ -1,8 +1,8 @@
 using System;
 using System.Globalization;
 using Microsoft.Office.Tools.Ribbon;
-using ValuePRO_Office_Plugin_Library.Common;
-using ValuePRO_Office_Plugin_Library.UI.Ribbon;
+using ElbeZo_Office_Plugin_Library.Common;
+using ElbeZo_Office_Plugin_Library.UI.Ribbon;
 using TalvaVex.Properties;
 using System.Timers;
 
@@ -13,6 +13,7 @@ namespace TalvaVex
         private void MainRibbon_Load(object sender, RibbonUIEventArgs e)
         {
             shared = new MainRibbonShared(Globals.ThisAddIn);
+            shared.conCheck.WaitOne();
             shared.CheckInternetConnection();
             FillControls();
 

@@ -6,7 +6,6 @@ using Microsoft.Office.Tools.Excel;
 using Excel = Microsoft.Office.Interop.Excel;
 using Office = Microsoft.Office.Core;
 using System.Windows.Forms;
-using ElbeZo_Office_Plugin_Library;
 using System.Security.Cryptography;
 using ElbeZo_Office_Plugin_Library.Common;
 using TalvaVex.Common;
@@ -14,7 +13,6 @@ using ElbeZo_Office_Plugin_Library.Model;
 using ElbeZo_Office_Plugin_Library.UI.TreePanel;
 using System.Reflection;
 using Microsoft.VisualStudio.Tools.Applications.Runtime;
-using JsonFx.Json;
 using ElbeZo_Office_Plugin_Library.Synchronization;
 
 namespace TalvaVex

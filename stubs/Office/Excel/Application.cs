@@ -103,10 +103,14 @@ namespace Microsoft.Office.Interop.Excel
                 book.SheetList.Add(new Worksheet(book, "Sheet1", "Sheet1"));
             }
             OpenBooks.Add(book);
+            // as in Excel, the book is the active one while WorkbookOpen runs; the activation events follow
+            var active = ActiveWorkbook;
+            ActiveWorkbook = book;
             if (!fromTemplate)
             {
                 WorkbookOpen?.Invoke(book);
             }
+            ActiveWorkbook = ActiveWorkbook == book ? active : ActiveWorkbook;
             Activate(book);
             return book;
         }

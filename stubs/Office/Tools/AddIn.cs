@@ -36,7 +36,7 @@ namespace Microsoft.Office.Tools
         protected T GetHostItem<T>(Type type, string name) =>
             name == "Application" && type.IsInstanceOfType(_host) ? (T)(object)_host : throw new ArgumentException("No host item " + name + ".");
 
-        internal void Load(Application host)
+        internal RibbonBase[] Load(Application host)
         {
             _host = _host == null ? host : throw new InvalidOperationException("The add-in is already loaded.");
             Initialize();
@@ -51,6 +51,7 @@ namespace Microsoft.Office.Tools
             {
                 ribbon.OnLoad();
             }
+            return _ribbons;
         }
 
         internal void Unload()

@@ -2,6 +2,7 @@
 using System;
 using Microsoft.Office.Interop.Excel;
 using Microsoft.Office.Tools;
+using Microsoft.Office.Tools.Ribbon;
 
 namespace Microsoft.VisualStudio.Tools.Applications.Runtime
 {
@@ -15,7 +16,8 @@ namespace Microsoft.VisualStudio.Tools.Applications.Runtime
 
     public static class AddInLoader
     {
-        public static void Load(AddInBase addIn, Application application) => addIn.Load(application);
+        /// <summary>Starts the add-in in the application and returns the ribbons it brought.</summary>
+        public static RibbonBase[] Load(AddInBase addIn, Application application) => addIn.Load(application);
 
         public static void Unload(AddInBase addIn) => addIn.Unload();
     }

@@ -19,7 +19,7 @@ namespace TalvaVex.Common
                 string key = data.KeyValue;
                 string job = data.JobId.Split(':')[1];
                 if (!hasWordsMapped)
-                    Globals.Ribbons.MainRibbon.shared.UpdateLoadingStatus(false, 0.5);
+                    Globals.Ribbons.MainRibbon.UpdateLoadingStatus(false, 0.5);
 
                 if (data.DataType == "CheckBox")
                     data.Value = ElbeZo_Office_Plugin_Library.Common.Utils.ConvertToYesNoBoolean(data.Value.ToString());
@@ -45,7 +45,7 @@ namespace TalvaVex.Common
         }
         public override void ValuesSent(bool waiting)
         {
-            Globals.Ribbons.MainRibbon.shared.UpdateLoadingStatus(true, 0.5);
+            Globals.Ribbons.MainRibbon.UpdateLoadingStatus(true, 0.5);
         }
         public void SendRanges(string jobId, byte[] document)
         {

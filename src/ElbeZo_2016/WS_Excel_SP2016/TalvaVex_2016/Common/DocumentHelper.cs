@@ -7,7 +7,7 @@ using ElbeZo_Office_Plugin_Library.Common;
 
 namespace TalvaVex.Common
 {
-    public class DocumentHelper
+    public static class DocumentHelper
     {
         public static void SetProperties(Workbook currentWordBook, string propertyName,
                     string propertyValue)
@@ -67,7 +67,7 @@ namespace TalvaVex.Common
             }
         }
 
-        public static string ReadDocumentProperty(Workbook currentWorkbook, string propertyName)
+        public static string ReadDocumentProperty(this Workbook currentWorkbook, string propertyName)
         {
             if (currentWorkbook != null)
             {

@@ -24,19 +24,10 @@ namespace TalvaVex
     using Microsoft.Office.Interop.Excel;
     using Microsoft.Office.Tools.Ribbon;
     using ElbeZo_Office_Plugin_Library.Common;
-    using ElbeZo_Office_Plugin_Library.Common.ServiceClient;
-    using ElbeZo_Office_Plugin_Library.DataAccess;
-    using ElbeZo_Office_Plugin_Library.DataAccess.Helpers;
-    using ElbeZo_Office_Plugin_Library.Installer.ViewModel;
     using ElbeZo_Office_Plugin_Library.Model;
     using ElbeZo_Office_Plugin_Library.UI.EditPanel.ViewModel;
-    using ElbeZo_Office_Plugin_Library.UI.Interfaces.Implementations;
     using ElbeZo_Office_Plugin_Library.UI.Panels;
     using ElbeZo_Office_Plugin_Library.UI.ViewModel;
-    using ElbeZo_Office_Plugin_Library.UI.Window;
-    using ElbeZo_Office_Plugin_Library.UI.Window.ViewModel;
-    using ElbeZo_Office_Plugin_Library.Utilities.Services.Interfaces;
-    using ElbeZo_Office_Plugin_Library.Utilities.Services.Models;
 
     public partial class ThisAddIn : IOfficePlugin
     {
@@ -85,7 +76,7 @@ namespace TalvaVex
             else
             {
                 string targetRange = "AF." + ((VPObject)field).ID + "." + field.FieldId + "." + field.Table + "." + field.KeyId + "." + field.FieldName + "." + field.DataType;
-                ValidateNUpdate(jobId, targetRange, targetRange.Split('.'), val, (field.DataType == "Date" || field.DataType == "DateTime" || field.DataType == "ExactDateTime" ? false : true), true, true);
+                UpdateField(jobId, targetRange, targetRange.Split('.'), val, (field.DataType == "Date" || field.DataType == "DateTime" || field.DataType == "ExactDateTime" ? false : true), true, true);
             }
 
             // IF VALUE CHANGED calculate InWords
