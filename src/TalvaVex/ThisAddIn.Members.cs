@@ -22,7 +22,7 @@ namespace TalvaVex
         private readonly Dictionary<Workbook, Dictionary<string, Name>> _namedRanges = new Dictionary<Workbook, Dictionary<string, Name>>();
         private readonly Dictionary<Workbook, List<Worksheet>> WorksheetsToProcess = new Dictionary<Workbook, List<Worksheet>>();
         private readonly object updateFieldLock = new object();
-        private ComplianceCheckVMExcel _qa;
+        internal ComplianceCheckVMExcel _qa;
 
         /// <summary>Source field name to the name of its in-words field (Fields.InWordsFieldName).</summary>
         private Dictionary<string, string> inWordsFields
