@@ -14,7 +14,7 @@ namespace ExcelHost
     internal static class Program
     {
         private const string Help = @"open <file>                open a workbook file
-new <template>             a new workbook from a template file
+new [template]             a new workbook (from a template file)
 select <range>             select cells (A1, B2:C4, Sheet1!A1)
 type <range> <text>        type text (or =formula) into the cells
 calc                       recalculate the active workbook
@@ -71,7 +71,7 @@ quit                       unload the add-in and end";
                     _excel.Workbooks.Open(rest);
                     break;
                 case "new":
-                    _excel.Workbooks.Add(rest);
+                    _excel.Workbooks.Add(rest.Length > 0 ? rest : null);
                     break;
                 case "select":
                     Cells(rest).Select();
