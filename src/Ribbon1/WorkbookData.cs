@@ -55,6 +55,7 @@ namespace TalvaVex.Common
             read.Read();
 
             var templatePath = Settings.RootDirectory + @"ExcelTemplates\" + read["ExcelTemplateFile"];
+            read.Close();
             Template = Globals.ThisAddIn.Application.Workbooks.Open(templatePath, 0, true);
             Template.Windows[1].Visible = false;
             #endregion

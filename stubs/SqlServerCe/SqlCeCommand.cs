@@ -30,11 +30,11 @@ namespace System.Data.SqlServerCe
             }
         }
 
-        public SqlCeDataReader ExecuteReader()
+        public SqlCeDataReader ExecuteReader(CommandBehavior behavior = CommandBehavior.Default)
         {
             var table = new DataTable();
             new SqlCeDataAdapter(this).Fill(table);
-            return new SqlCeDataReader(table);
+            return new SqlCeDataReader(table, behavior.HasFlag(CommandBehavior.CloseConnection) ? Connection : null);
         }
 
         internal SqliteCommand CreateSqliteCommand()

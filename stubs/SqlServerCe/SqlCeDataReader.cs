@@ -8,10 +8,12 @@ namespace System.Data.SqlServerCe
     public sealed class SqlCeDataReader : DbDataReader
     {
         private readonly DataTableReader _rows;
+        private readonly SqlCeConnection _closeWith;
 
-        internal SqlCeDataReader(DataTable table)
+        internal SqlCeDataReader(DataTable table, SqlCeConnection closeWith)
         {
             _rows = table.CreateDataReader();
+            _closeWith = closeWith;
         }
 
         public override object this[int ordinal] => _rows[ordinal];
@@ -21,7 +23,11 @@ namespace System.Data.SqlServerCe
         public override bool HasRows => _rows.HasRows;
         public override bool IsClosed => _rows.IsClosed;
         public override int RecordsAffected => _rows.RecordsAffected;
-        public override void Close() => _rows.Close();
+        public override void Close()
+        {
+            _rows.Close();
+            _closeWith?.Close();
+        }
         public override bool GetBoolean(int ordinal) => _rows.GetBoolean(ordinal);
         public override byte GetByte(int ordinal) => _rows.GetByte(ordinal);
         public override long GetBytes(int ordinal, long offset, byte[] buffer, int bufferOffset, int length) => _rows.GetBytes(ordinal, offset, buffer, bufferOffset, length);

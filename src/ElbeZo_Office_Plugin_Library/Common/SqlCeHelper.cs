@@ -66,11 +66,18 @@ namespace ElbeZo_Office_Plugin_Library.Common
             return dataSet.Tables.Count > 0 && dataSet.Tables[0].Rows.Count > 0 ? dataSet.Tables[0].Rows[0].ItemArray : null;
         }
 
+        /// <summary>The connection closes with the reader.</summary>
         public static SqlCeDataReader ExecuteReader(string connectionString, CommandType commandType, string sql)
         {
-            using (var connection = Open(connectionString))
+            var connection = Open(connectionString);
+            try
             {
-                return new SqlCeCommand(sql, connection) { CommandType = commandType }.ExecuteReader();
+                return new SqlCeCommand(sql, connection) { CommandType = commandType }.ExecuteReader(CommandBehavior.CloseConnection);
+            }
+            catch
+            {
+                connection.Dispose();
+                throw;
             }
         }
 
@@ -85,8 +92,20 @@ namespace ElbeZo_Office_Plugin_Library.Common
             {
                 using (var connection = Open(Settings.ConnectionString))
                 {
-                    new SqlCeCommand("SELECT * FROM [" + table.Replace("]", "]]") + "] WHERE 1 = 0", connection).ExecuteReader().Dispose();
+                    return HasTable(connection, table);
                 }
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        private static bool HasTable(SqlCeConnection connection, string table)
+        {
+            try
+            {
+                new SqlCeCommand("SELECT * FROM [" + table.Replace("]", "]]") + "] WHERE 1 = 0", connection).ExecuteReader().Dispose();
                 return true;
             }
             catch (Exception)
@@ -107,7 +126,10 @@ namespace ElbeZo_Office_Plugin_Library.Common
                     {
                         foreach (var table in _metadataTables)
                         {
-                            new SqlCeCommand("CREATE TABLE IF NOT EXISTS " + table, connection).ExecuteNonQuery();
+                            if (!HasTable(connection, table.Substring(0, table.IndexOf('('))))
+                            {
+                                new SqlCeCommand("CREATE TABLE " + table, connection).ExecuteNonQuery();
+                            }
                         }
                         _prepared.Add(connectionString);
                     }

@@ -198,7 +198,8 @@ namespace ElbeZo_Office_Plugin_Library.Synchronization
 
         private static void EnsureQueue()
         {
-            SqlCeHelper._ExecNonQuery("CREATE TABLE IF NOT EXISTS " + QueueTable);
+            if (!SqlCeHelper.HasTable("CaptureFields"))
+                SqlCeHelper._ExecNonQuery("CREATE TABLE " + QueueTable);
         }
 
         private static void Send(List<FieldUpdate> updates, bool online)

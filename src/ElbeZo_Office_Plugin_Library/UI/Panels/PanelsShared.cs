@@ -68,7 +68,7 @@ namespace ElbeZo_Office_Plugin_Library.UI.Panels
             CustomTaskPane leftTaskPane = _wbData.LeftTaskPane;
             _wbData.LeftTaskPane = leftTaskPane = Pane(leftTaskPane, () => new TreePanelView(), treePanelViewModel, editPanelVm.PanelWidth, rightToLeft, _window);
             CustomTaskPane rightTaskPane = _wbData.RightTaskPane;
-            _wbData.RightTaskPane = rightTaskPane = Pane(rightTaskPane, () => new EditPanelView(), editPanelVm, editPanelVm.PanelWidth, !rightToLeft, null);
+            _wbData.RightTaskPane = rightTaskPane = Pane(rightTaskPane, () => new EditPanelView(), editPanelVm, editPanelVm.PanelWidth, !rightToLeft, _window);
             leftTaskPane.Visible = true;
             rightTaskPane.Visible = true;
         }

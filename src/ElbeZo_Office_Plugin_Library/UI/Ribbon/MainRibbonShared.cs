@@ -332,7 +332,7 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
         {
             var button = sent ? BtnQASent : BtnQAReceive;
             button.Description = current.ToString(CultureInfo.InvariantCulture);
-            button.Label = (sent ? "\u2B06" : "\u2B07") + (current > 0 && total > 0 ? " " + (total - current) * 100 / total + "%" : "");
+            button.Label = (sent ? "\u2B06" : "\u2B07") + (current > 0 && total > 0 ? " " + current * 100 / total + "%" : "");
         }
 
         private void FillLists()
