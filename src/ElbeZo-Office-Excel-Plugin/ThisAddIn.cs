@@ -60,6 +60,7 @@ namespace TalvaVex
                         exTableName = tableName;
                     var fieldFiendlyName = Utils.ConvertToString(type[3]);
                     var bAllowWriteBackFromOfficeToolBar = Utils.ConvertToBoolean(type[4]);
+                    var bReadOnly = Utils.ConvertToBoolean(type[5]);
                     var bMasterUserOnly = Utils.ConvertToBoolean(type[6]);
                     var bMasterUserOnlyUpdate = Utils.ConvertToBoolean(type[7]);
                     var bNoAdminView = Utils.ConvertToBoolean(type[8]);
@@ -71,6 +72,8 @@ namespace TalvaVex
                     else
                     {
                         allowUpdate = true;
+                        if (bReadOnly)
+                            allowUpdate = false;
 
                         if ((bMasterUserOnly || bMasterUserOnlyUpdate) &&
                             Globals.Ribbons.MainRibbon.shared.LoginUserType != "IsMasterUser")

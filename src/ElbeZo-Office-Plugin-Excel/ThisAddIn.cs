@@ -107,9 +107,8 @@ namespace TalvaVex
                                 values.Add(valuesValue);
                             }
                         }
-                        Excel.Worksheet currentSheet = (Excel.Worksheet)workbook.ActiveSheet;
-                        var location = cht.Name.IndexOf(currentSheet.Name, StringComparison.Ordinal);
-                        string key = location < 0 ? cht.Name : cht.Name.Remove(location, currentSheet.Name.Length + 1);
+                        var location = cht.Name.IndexOf(sheet.Name, StringComparison.Ordinal);
+                        string key = location < 0 ? cht.Name : cht.Name.Remove(location, sheet.Name.Length + 1);
                         if (!chartValues.ContainsKey(key))
                             chartValues.Add(key, values);
                     }

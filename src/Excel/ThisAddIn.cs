@@ -284,7 +284,7 @@ namespace TalvaVex
                                     {
                                         if (!name.StartsWith("AF"))
                                         {
-                                            wbData.names2Tags.Add(name, first);
+                                            wbData.names2Tags[name] = first;
                                         }
                                     }
                                 }

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
@@ -385,7 +386,7 @@ namespace TalvaVex
                     var field = FieldFactory.GetField(parts[2] + parts[4], jobID);
                     if (field == null)
                     {
-                        return;
+                        continue;
                     }
 
                     var fieldIsEmpty = true;
@@ -396,8 +397,14 @@ namespace TalvaVex
                     }
                     else
                     {
-                        name = workbookNames.Item(key);
-                        nameRanges.Add(key, name);
+                        try
+                        {
+                            name = workbookNames.Item(key);
+                            nameRanges.Add(key, name);
+                        }
+                        catch (COMException)
+                        {
+                        }
                     }
 
                     if (name != null)

@@ -88,7 +88,7 @@ namespace TalvaVex
         {
             var jobId = workbook.ReadDocumentProperty("JobID");
             var key = jobId + "-" + workbook.ReadDocumentProperty("ReportTemplateID");
-            foreach (var pane in CustomTaskPanes.Where(p => Convert.ToString(p.Control.Tag) == key))
+            foreach (var pane in CustomTaskPanes.Where(p => Convert.ToString(p.Control.Tag) == key).ToList())
             {
                 CustomTaskPanes.Remove(pane);
             }

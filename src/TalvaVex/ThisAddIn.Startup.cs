@@ -58,7 +58,7 @@ namespace TalvaVex {
 
                 if (datatype == "Date" || datatype == "DateTime" || datatype == "ExactDateTime")
                 {
-                    Task t = UpdateField(jobID, cellName, inTag, cell.Value2.ToString(), true, instant, updateStatus);
+                    Task t = UpdateField(jobID, cellName, inTag, Convert.ToString(cell.Value2), true, instant, updateStatus);
                     if (!instant) // always wait for non background task
                         t.Wait();
                 }
@@ -112,7 +112,7 @@ namespace TalvaVex {
                         }
                     }
                     catch {
-                        return;
+                        continue;
                     }
             }
         }
@@ -240,14 +240,8 @@ namespace TalvaVex {
             var rightpane = _workbookData[jobID + "-" + reportTemplateID].RightTaskPane;
             
             
-            Task.Run(() =>
-            {
-                leftpane.Visible = showPanels;
-            });
-            Task.Run(() =>
-            {
-                rightpane.Visible = showPanels;
-            });
+            leftpane.Visible = showPanels;
+            rightpane.Visible = showPanels;
 
             if (showPanels)
                 Globals.Ribbons.MainRibbon.btnShowHide.Image = ElbeZo_Office_Plugin_Library.Properties.Resources.Show;

@@ -38,7 +38,8 @@ namespace TalvaVex
                 CustomTaskPane rightTaskPane = null;
 
                 var treeWrapperHostControl = new TreePanelWpfHostControl();
-                var treePanel = new TreePanel { DataContext = wad.TreePanelViewModel };
+                var treePanel = new TreePanel();
+                treeWrapperHostControl.WpfElementHost.HostContainer.DataContext = wad.TreePanelViewModel;
                 treeWrapperHostControl.WpfElementHost.HostContainer.Children.Add(treePanel);
                 treeWrapperHostControl.Tag = workingAreaKey;
 
@@ -62,7 +63,7 @@ namespace TalvaVex
                 editPanelVm.DocumentsVM = new PhotosVM(jobId.ToString(),
                     FieldFactory.GetDocuments(jobId.ToString()).Cast<VPObject>().ToList(), editPanelVm) { EditorModel = wad.EditorModel };
                 
-                var editPanel = new EditPanel {DataContext = editPanelVm};
+                var editPanel = new EditPanel();
                 wad.EditPanelVM = editPanelVm;
                 wad.EditorModel.Dispatcher = this.Dispatcher;
 
@@ -96,10 +97,11 @@ namespace TalvaVex
                 }
                 else
                 {
+                    editWrapperHostControl.WpfElementHost.HostContainer.DataContext = editPanelVm;
                     editWrapperHostControl.WpfElementHost.HostContainer.Children.Add(editPanel);
                     editWrapperHostControl.Tag = workingAreaKey;
                     rightTaskPane =
-                        this.CustomTaskPanes.Add(editWrapperHostControl, "ElbeZo");
+                        this.CustomTaskPanes.Add(editWrapperHostControl, "ElbeZo", wn);
                     rightTaskPane.Width = Convert.ToInt32(320 * scale);
                     rightTaskPane.DockPosition =
                         !CultureInfo.DefaultThreadCurrentUICulture.TextInfo.IsRightToLeft

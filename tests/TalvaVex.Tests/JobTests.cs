@@ -291,13 +291,22 @@ namespace TalvaVex.Tests
         {
             using (var host = new Host())
             {
-                host.Open(_server);
+                var data = host.Open(_server);
+                SqlCeHelper._ExecNonQuery("UPDATE Fields SET ReadOnly = 1 WHERE FieldName = 'PropertyAddress'");
+                host.Book.Names.Item("AF.10.109.Valuations.7.Comments.Text").Delete();
+                data.NamedRangeValues["AF.99.999.Valuations.7.Unknown.Text"] = "";
 
+                host["B3"].Enter("Read only");
+                host["B4"].Enter("");
                 host["B7"].Enter("700");
                 host["B9"].Enter("2500");
 
                 Eventually(() => ServerValue("LandArea") == "700");
                 Assert.Equal("700", Local("SELECT LandArea FROM Valuations WHERE JobID = 7"));
+                Assert.Equal("12 High St, Parramatta NSW 2150", Local("SELECT PropertyAddress FROM Valuations WHERE JobID = 7"));
+                Eventually(() => Local("SELECT ValuationDate FROM Valuations WHERE JobID = 7") == "");
+                // the removed name is dropped, past the name of no known field
+                Assert.DoesNotContain("AF.10.109.Valuations.7.Comments.Text", data.NamedRangeValues.Keys);
                 Eventually(() => Local("SELECT DCValueAdoptedPSMInWords FROM Valuations WHERE JobID = 7") == "Two Thousand Five Hundred");
                 Eventually(() => "Two Thousand Five Hundred".Equals(host["C9"].Value2));
             }
@@ -325,7 +334,8 @@ namespace TalvaVex.Tests
             using (var host = new Host())
             {
                 var data = host.Open(_server);
-                host["B7"].Enter("=B9/2");
+                // the change's first cell has no name
+                host["A7:B7"].Enter("=B9/2");
                 Assert.Equal("VPRightBack.Valuations.LandArea", host["B7"].Comment.Text());
                 Assert.True(data.vpRightBacks["Sheet1"].ContainsKey("AF.6.105.Valuations.7.LandArea.Number"));
                 SqlCeHelper._ExecNonQuery("UPDATE Valuations SET LandArea = 1 WHERE JobID = 7");
@@ -340,21 +350,29 @@ namespace TalvaVex.Tests
         public void J10_DeletingASubObjectRowRenamesTheRowsBelowAndDeletesTheRecord()
         {
             Settings.SetSettingItem("EnableAlphaFeatures", "true");
-            using (var host = new Host())
+            // first a delete that does not reach the server, then one that does
+            foreach (var serverDown in new[] { true, false })
             {
-                var data = host.Open(_server);
+                using (var host = new Host())
+                {
+                    var data = host.Open(_server);
 
-                host.Excel.RightClick(host["A14"]);
-                var menu = host.Excel.CommandBars["Cell"].Controls.Select(c => c.Caption).ToList();
-                Assert.Contains("Add Tenancy", menu);
-                Assert.DoesNotContain("&Insert...", menu);
-                Answer("OK");
-                host.Excel.CommandBars["Cell"].Controls.First(c => c.Caption == "Delete Tenancy").Execute();
+                    host.Excel.RightClick(host["A14"]);
+                    var menu = host.Excel.CommandBars["Cell"].Controls.Select(c => c.Caption).ToList();
+                    Assert.Contains("Add Tenancy", menu);
+                    Assert.DoesNotContain("&Insert...", menu);
+                    Answer("OK");
+                    Settings.SetSettingItem("ServerUrl", serverDown ? "http://127.0.0.1:1/" : _server.Url);
+                    Record.Exception(() => host.Excel.CommandBars["Cell"].Controls.First(c => c.Caption == "Delete Tenancy").Execute());
+                    Settings.SetSettingItem("ServerUrl", _server.Url);
 
-                Assert.Equal("Harbour Dental", host["A14"].Value2);
-                Assert.Contains("vpTable.1.so_Tenancy.2", host.Book.Names.Cast<Name>().Select(n => n.Name));
-                Assert.Null(data.TreePanelViewModel.FindNodeByNameID(data.TreePanelViewModel.RootNode, "1", true));
-                Assert.Null(ServerValue("TenantName", "so_Tenancy", "TenancyID", 1));
+                    Assert.Equal("Harbour Dental", host["A14"].Value2);
+                    Assert.Contains("vpTable.1.so_Tenancy.2", host.Book.Names.Cast<Name>().Select(n => n.Name));
+                    Assert.Null(data.TreePanelViewModel.FindNodeByNameID(data.TreePanelViewModel.RootNode, "1", true));
+                    // a delete that did not reach the server keeps the local record
+                    Assert.Equal(serverDown ? "1" : "0", Local("SELECT COUNT(*) FROM so_Tenancy WHERE TenancyID = 1"));
+                    Assert.Equal(serverDown, ServerValue("TenantName", "so_Tenancy", "TenancyID", 1) != null);
+                }
             }
         }
 
@@ -377,6 +395,13 @@ namespace TalvaVex.Tests
                 other.ForceCloseConnection();
                 Assert.Equal("777", host["B7"].Value2);
                 Eventually(() => host.Ribbon.btnQAReceive.Description != null);
+
+                // a pushed value leaves a formula cell as it is
+                host["B7"].Enter("=B9/2");
+                var field = FieldFactory.GetField("LandArea", "7", "7");
+                field.Value = "1";
+                EventAggregator.ev.GetEvent<ValueChangedMessage>().Publish(field);
+                Assert.True(host["B7"].HasFormula);
             }
         }
 
@@ -389,6 +414,8 @@ namespace TalvaVex.Tests
                 var field = FieldFactory.GetField("LandArea", "7", "7");
                 host["E3"].Select();
 
+                data.TreePanelModel.PlaceDragged(field);
+                // the same cell again is refused
                 data.TreePanelModel.PlaceDragged(field);
 
                 Assert.Equal(2, data.TreePanelModel.GetTotalControls(field));
@@ -454,9 +481,9 @@ namespace TalvaVex.Tests
                 host.Ribbon.shared.HidePanels = false;
 
                 host.Ribbon.btnShowHide.PerformClick();
-                Eventually(() => !data.LeftTaskPane.Visible && !data.RightTaskPane.Visible);
+                Assert.False(data.LeftTaskPane.Visible || data.RightTaskPane.Visible);
                 host.Ribbon.btnShowHide.PerformClick();
-                Eventually(() => data.LeftTaskPane.Visible && data.RightTaskPane.Visible);
+                Assert.True(data.LeftTaskPane.Visible && data.RightTaskPane.Visible);
             }
         }
 
@@ -577,7 +604,7 @@ namespace TalvaVex.Tests
                     merge.Columns.Add(column);
                 }
                 RenderDataSetLoaderMin.PopulateTableWithNamedRanges(host.Excel.Workbooks.Add(path), host.AddIn.GetValuationsTablesFromLocalDb(7), ref merge);
-                Assert.Contains(merge.Rows.Cast<DataRow>(), r => (string)r["RangeName"] == "AF.2.101.Valuations.7.PropertyAddress.Text" && (string)r["CellLocation"] == "$B$3");
+                Assert.Contains(merge.Rows.Cast<DataRow>(), r => (string)r["RangeName"] == "AF.2.101.Valuations.7.PropertyAddress.Text" && (string)r["CellLocation"] == "B3" && (string)r["ExactCell"] == "$B$3");
 
                 var reconnects = new List<bool>();
                 EventAggregator.ev.GetEvent<SignalRReconnectMessage>().Subscribe(reconnects.Add);

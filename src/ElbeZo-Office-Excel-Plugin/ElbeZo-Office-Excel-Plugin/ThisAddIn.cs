@@ -127,74 +127,74 @@ namespace TalvaVex
                                 for (int i = 0; i < ws_rowsCount; i++)
                                 {
                                     current.Worksheet.Rows[cPos].Insert(Excel.XlInsertShiftDirection.xlShiftDown);
-                                    wbData.WorksheetTracker.Update(current.Worksheet);
-                                    Excel.Range firstPasteCell = current.Worksheet.Cells[cPos, wsRan.Column];
+                                }
+                                wbData.WorksheetTracker.Update(current.Worksheet);
+                                Excel.Range firstPasteCell = current.Worksheet.Cells[cPos, wsRan.Column];
 
-                                    Excel.Range lastPasteCell = current.Worksheet.Cells[cPos + wsRan.Rows.Count - 1, wsRan.Column + wsRan.Columns.Count - 1];
+                                Excel.Range lastPasteCell = current.Worksheet.Cells[cPos + wsRan.Rows.Count - 1, wsRan.Column + wsRan.Columns.Count - 1];
 
-                                    Excel.Range pasteRange = current.Worksheet.Cells.get_Range(firstPasteCell, lastPasteCell);
+                                Excel.Range pasteRange = current.Worksheet.Cells.get_Range(firstPasteCell, lastPasteCell);
 
-                                    Excel.Range copyStart = current.Worksheet.Cells[current.Row, current.Column];
+                                Excel.Range copyStart = current.Worksheet.Cells[current.Row, current.Column];
 
-                                    Excel.Range copyEnd = current.Worksheet.Cells[current.Row + wsRan.Rows.Count - 1, current.Column + wsRan.Columns.Count - 1];
-                                    current.Worksheet.Cells.get_Range(copyStart, copyEnd).Copy(pasteRange);
-                                    soLocal.ranges.Add(pasteRange);
-                                    newSoRanges.Add(pasteRange, soLocal);
-                                    wbData.highestCellID += 1;
-                                    int ix = 0;
-                                    foreach (Excel.Range cell in pasteRange)
+                                Excel.Range copyEnd = current.Worksheet.Cells[current.Row + wsRan.Rows.Count - 1, current.Column + wsRan.Columns.Count - 1];
+                                current.Worksheet.Cells.get_Range(copyStart, copyEnd).Copy(pasteRange);
+                                soLocal.ranges.Add(pasteRange);
+                                newSoRanges.Add(pasteRange, soLocal);
+                                wbData.highestCellID += 1;
+                                int ix = 0;
+                                foreach (Excel.Range cell in pasteRange)
+                                {
+                                    string rngname = (string)wbData.vpRanges[so.TblName].rangeNames[ix];
+
+                                    if (!cell.HasFormula)
                                     {
-                                        string rngname = (string)wbData.vpRanges[so.TblName].rangeNames[ix];
-
-                                        if (!cell.HasFormula)
-                                        {
-                                            if (rngname.Length > 0)
-                                            {
-                                                cell.Value = "";
-                                            }
-                                        }
                                         if (rngname.Length > 0)
                                         {
-                                            string[] temp = rngname.Split('.');
-                                            wbData.highestCellID += 1;
-                                            temp[1] = wbData.highestCellID.ToString();
-                                            temp[4] = key.ToString();
-                                            rngname = string.Join(".", temp);
-                                            cell.Name = rngname;
-
-                                            if (rngname.StartsWith("AF."))
-                                            {
-                                                object val = cell.Value2;
-
-                                                if (val == null)
-                                                {
-                                                    val = "";
-                                                }
-                                                wbData.NamedRangeValues.Add(rngname, val.ToString());
-                                                foreach (var f in fields)
-                                                {
-                                                    if (f.FieldId == temp[2])
-                                                    {
-                                                        f.Controls.Add(rngname.Split('.')[1]);
-                                                    }
-                                                }
-                                                wbData.VPRanges.Add(cell);
-                                                mappingFields.Add(temp[5]);
-                                            }
+                                            cell.Value = "";
                                         }
-                                        ix++;
                                     }
-                                    if (fields.Count > 0)
+                                    if (rngname.Length > 0)
                                     {
-                                        CreateNewNode(so.id, fields, wbData, mappingFields);
+                                        string[] temp = rngname.Split('.');
+                                        wbData.highestCellID += 1;
+                                        temp[1] = wbData.highestCellID.ToString();
+                                        temp[4] = key.ToString();
+                                        rngname = string.Join(".", temp);
+                                        cell.Name = rngname;
+
+                                        if (rngname.StartsWith("AF."))
+                                        {
+                                            object val = cell.Value2;
+
+                                            if (val == null)
+                                            {
+                                                val = "";
+                                            }
+                                            wbData.NamedRangeValues.Add(rngname, val.ToString());
+                                            foreach (var f in fields)
+                                            {
+                                                if (f.FieldId == temp[2])
+                                                {
+                                                    f.Controls.Add(rngname.Split('.')[1]);
+                                                }
+                                            }
+                                            wbData.VPRanges.Add(cell);
+                                            mappingFields.Add(temp[5]);
+                                        }
                                     }
-                                    Excel.Range myRange = wbData.Workbook.Names.Item(so.TblName, Type.Missing, Type.Missing).RefersToRange;
-                                    myRange = myRange.Resize[myRange.Rows.Count + 1];
-
-                                    myRange.Name = so.TblName;
-
-                                    pasteRange.Name = "vpTable." + myRange.Rows.Count + "." + so.TblName + "." + key;
+                                    ix++;
                                 }
+                                if (fields.Count > 0)
+                                {
+                                    CreateNewNode(so.id, fields, wbData, mappingFields);
+                                }
+                                Excel.Range myRange = wbData.Workbook.Names.Item(so.TblName, Type.Missing, Type.Missing).RefersToRange;
+                                myRange = myRange.Resize[myRange.Rows.Count + 1];
+
+                                myRange.Name = so.TblName;
+
+                                pasteRange.Name = "vpTable." + myRange.Rows.Count + "." + so.TblName + "." + key;
 
                             }
                             catch (Exception exc)

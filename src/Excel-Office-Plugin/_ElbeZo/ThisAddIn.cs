@@ -249,7 +249,10 @@ namespace TalvaVex
 			}
 
 			DataSet local = SqlCeHelper._ExecDataSet(sql);
-			SqlCeHelper._ExecNonQuery(sqlDelete);
+			if (local.Tables.Count == 0 || local.Tables[0].Rows.Count == 0)
+			{
+				return;
+			}
 
 			local.Tables[0].TableName = tblName;
 
@@ -258,6 +261,7 @@ namespace TalvaVex
 			local.Tables.Add(DataSetHelper.GetUserLogDataSet().Tables[0].Copy());
 
 			var rsp = InstantUpdate(local);
+			SqlCeHelper._ExecNonQuery(sqlDelete);
 
 			ExceptionPublisher.PublishMessage("Deleted:\n" + local.GetXml() + "\n\nServer response: " + rsp);
 		}

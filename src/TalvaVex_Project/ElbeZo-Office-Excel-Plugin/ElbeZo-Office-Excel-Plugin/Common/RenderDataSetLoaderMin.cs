@@ -124,8 +124,7 @@ namespace TalvaVex.Common
 
                         if (row > 0 && col > 0) {
                             string[] addr = namedRange.Value.Replace("=", "")
-                                       .Replace(System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencySymbol,
-                                                "")
+                                       .Replace("$", "")
                                        .Split('!');
 
                             docMergeFieldsDataTable.Rows.Add(row,

@@ -71,7 +71,10 @@ namespace TalvaVex
                     this.SkipControlEvents = false;
                 }
 
-                cells[0].Value2 = val;
+                if (!cells[0].HasFormula)
+                {
+                    cells[0].Value2 = val;
+                }
             }
             else
             {
@@ -187,7 +190,7 @@ namespace TalvaVex
                             }
                         }
                     }                   
-                    if (r != null && r.Count() <= 1)
+                    if (r != null && r.Count() == 0)
                     {
                         sel.Value2 = field.Value;
                         string name = "AF." + wbData.NumberOfAFFields + "." + field.FieldId + "." + field.Table + "." + field.KeyId + "." + field.FieldName + "." + field.DataType;
