@@ -101,7 +101,7 @@ namespace TalvaVex
                             }
                             catch
                             {
-                                return;
+                                // left as typed: ValidateNUpdate refuses it with a message
                             }
                     }
 
@@ -117,7 +117,8 @@ namespace TalvaVex
 
                 lock (updateFieldLock)
                 {
-                    processedFieldUpdates--;
+                    if (updateStatus)
+                        processedFieldUpdates--;
                 }
 
                 if (updateStatus)
@@ -213,7 +214,8 @@ namespace TalvaVex
 
                         lock (updateFieldLock)
                         {
-                            processedFieldUpdates--;
+                            if (updateStatus)
+                                processedFieldUpdates--;
                         }
 
                         if (updateStatus)

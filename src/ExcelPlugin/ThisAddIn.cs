@@ -50,6 +50,7 @@ namespace TalvaVex
             sw.Report($"Processing workbooks: {WorksheetsToProcess.Keys.Count}");
             foreach (var workbook1 in WorksheetsToProcess.Keys)
             {
+                cellsToUpdate = 0;
                 string jobId = TalvaVex.Common.DocumentHelper.ReadDocumentProperty(workbook1, "JobID");
                 // get the workbookData for the process data
                 TalvaVex.Common.WorkbookData workbookData;

@@ -52,7 +52,11 @@ namespace TalvaVex.Common
 
             #region Open current template in Excel Addin application
             var read = SqlCeHelper._ExecuteTableReader("SELECT * FROM ReportTemplates WITH (NOLOCK) WHERE ReportTemplateID = '" + (templateid ?? "").Replace("'", "''") + "'");
-            read.Read();
+            if (!read.Read())
+            {
+                read.Close();
+                throw new InvalidOperationException("No report template " + templateid);
+            }
 
             var templatePath = Settings.RootDirectory + @"ExcelTemplates\" + read["ExcelTemplateFile"];
             read.Close();
@@ -194,8 +198,9 @@ namespace TalvaVex.Common
                             }
                         }
                     }
-                    catch
+                    catch (Exception ex) when (ex.HResult != -2147417846)
                     {
+                        ex.PublishEx();
                     }
                 }
 
@@ -237,9 +242,9 @@ namespace TalvaVex.Common
                     {
                         var chun = i.Name.Split('.');
                         if (chun.Length > 2)
-                            if (Convert.ToInt32(chun[1]) > number)
+                            if (chun[1].ToInt() > number)
                             {
-                                number = Convert.ToInt32(chun[1]);
+                                number = chun[1].ToInt();
                             }
                     }
                     DocumentHelper.SetProperties(Workbook, "AFFieldCount", number.ToString());

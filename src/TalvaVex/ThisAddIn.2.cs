@@ -440,8 +440,9 @@ namespace TalvaVex
                                 }
                             }
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            ex.PublishEx();
                         }
                     }
 

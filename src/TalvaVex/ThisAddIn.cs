@@ -259,9 +259,9 @@ namespace TalvaVex
                 RenderDataSetLoaderMin.LoadRenderFile(filename);
                 Application_WindowActivate((dynamic)Application.ActiveWorkbook, (dynamic)Application.ActiveWindow);
             }
-            catch
+            catch (Exception ex)
             {
-                System.Windows.MessageBox.Show(Resources.TextNoTemplateWasSelectedPleaseSelectOneFromList + " \"" + Resources.TextGenerateReport + "\"");
+                ex.PublishEx(true);
             }
 
             Globals.Ribbons.MainRibbon.RibbonUI.ActivateTab("VPRibbon");

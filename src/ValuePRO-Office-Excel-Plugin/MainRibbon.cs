@@ -98,7 +98,7 @@ namespace TalvaVex
                 return;
 
             secs *= 1000;
-            secs = secs > 0 ? secs : 1.5;
+            secs = secs > 0 ? secs : 1500;
 
             var interval = secs / 8;
             var timer = new System.Timers.Timer(interval);

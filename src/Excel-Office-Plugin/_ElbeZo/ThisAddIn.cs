@@ -292,8 +292,9 @@ namespace TalvaVex
 						wbData.TreePanelViewModel.RemoveNode(tabId, true);
 					}
 				}
-				catch
+				catch (Exception ex)
 				{
+					ex.PublishEx();
 				}
 			}
 

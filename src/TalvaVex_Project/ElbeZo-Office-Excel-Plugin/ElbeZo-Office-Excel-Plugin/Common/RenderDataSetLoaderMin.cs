@@ -180,7 +180,8 @@ namespace TalvaVex.Common
                 Globals.ThisAddIn.SilentSave = false;
 
                 //queue for upload 
-                ElbeZo_Office_Plugin_Library.Synchronization.SyncStarter.UploadSubreport(JobId, ReportTemplateID, ScenarioId, filePath);
+                if (filePath.Length > 0)
+                    ElbeZo_Office_Plugin_Library.Synchronization.SyncStarter.UploadSubreport(JobId, ReportTemplateID, ScenarioId, filePath);
             }
             catch (Exception ex)
             {
@@ -227,6 +228,7 @@ namespace TalvaVex.Common
             catch (Exception ex)
             {
                 ExceptionPublisher.PublishEx(ex, true);
+                filePath = "";
             }
             return filePath;
         }

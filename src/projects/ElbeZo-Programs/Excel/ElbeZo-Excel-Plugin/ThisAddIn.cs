@@ -465,11 +465,12 @@ namespace TalvaVex
 
             try
             {
-                System.Drawing.Image loading_connection_image = System.Drawing.Image.FromFile(AppDomain.CurrentDomain.BaseDirectory + "\\Images\\Loading_0.png");
-                System.Drawing.Image loading_offline_image = System.Drawing.Image.FromFile(AppDomain.CurrentDomain.BaseDirectory + "\\Images\\Loading_offline.png");
-                Globals.Ribbons.MainRibbon.btnQASent.Image = (connected) ? loading_connection_image : loading_offline_image;
-                Globals.Ribbons.MainRibbon.btnQAReceive.Image = (connected) ? loading_connection_image : loading_offline_image;
+                System.Drawing.Image previous_image = Globals.Ribbons.MainRibbon.btnQASent.Image;
+                System.Drawing.Image loading_image = System.Drawing.Image.FromFile(AppDomain.CurrentDomain.BaseDirectory + ((connected) ? "\\Images\\Loading_0.png" : "\\Images\\Loading_offline.png"));
+                Globals.Ribbons.MainRibbon.btnQASent.Image = loading_image;
+                Globals.Ribbons.MainRibbon.btnQAReceive.Image = loading_image;
                 (Globals.Ribbons.MainRibbon.btnQASent as Microsoft.Office.Tools.Ribbon.RibbonComponent).RibbonUI.Invalidate();
+                previous_image?.Dispose();
             }
             catch (Exception objException)
             {
