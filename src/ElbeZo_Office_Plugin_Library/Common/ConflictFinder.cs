@@ -53,11 +53,11 @@ namespace ElbeZo_Office_Plugin_Library.Common
         }
 
         /// <summary>Collects the field when the text of its cell conflicts with its stored value.</summary>
-        public void FindConflict(string cellText, FieldBase f, string cardMode)
+        public void FindConflict(string cellText, FieldBase field, string cardMode)
         {
-            if (_conflicts.All(c => c.Key != f) && IsConflict(cellText, f.Value, f, cardMode))
+            if (_conflicts.All(c => c.Key != field) && IsConflict(cellText, field.Value, field, cardMode))
             {
-                _conflicts.Add(new KeyValuePair<FieldBase, string>(f, cellText));
+                _conflicts.Add(new KeyValuePair<FieldBase, string>(field, cellText));
             }
         }
 

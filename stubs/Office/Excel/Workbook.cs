@@ -1,4 +1,4 @@
-// Stands in for the Excel interop Workbook, Sheets, Names/Name and Window; a workbook file is the JSON form of DESIGN.md.
+// Stands in for the Excel interop Workbook, Sheets, Names/Name and Window; a workbook file is its JSON form (WorkbookForm).
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -382,8 +382,8 @@ namespace ElbeZo_Office_Plugin_Library.UI.Ribbon
         {
             box.Items.Clear();
             box.Items.Add(Item(Placeholder(box), "0"));
-            var rows = SqlCeHelper._ExecDataSet(sql);
-            foreach (DataRow row in rows.Tables.Count > 0 ? rows.Tables[0].Rows.Cast<DataRow>() : new DataRow[0])
+            var dataSet = SqlCeHelper._ExecDataSet(sql);
+            foreach (DataRow row in dataSet.Tables.Count > 0 ? dataSet.Tables[0].Rows.Cast<DataRow>() : new DataRow[0])
             {
                 box.Items.Add(Item(Utils.ConvertToString(row[1]), Utils.ConvertToString(row[0])));
             }
