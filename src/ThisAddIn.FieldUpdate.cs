@@ -58,7 +58,7 @@ namespace TalvaVex
                     var exTableName = Utils.ConvertToString(type[2]);
                     if (exTableName.Length == 0)
                         exTableName = tableName;
-                    var fieldFiendlyName = Utils.ConvertToString(type[3]);
+                    var fieldFriendlyName = Utils.ConvertToString(type[3]);
                     var bAllowWriteBackFromOfficeToolBar = Utils.ConvertToBoolean(type[4]);
                     var bReadOnly = Utils.ConvertToBoolean(type[5]);
                     var bMasterUserOnly = Utils.ConvertToBoolean(type[6]);
@@ -107,7 +107,7 @@ namespace TalvaVex
 
                     if (Settings.IsRTSyncEnabled)
                     {
-                        _client.SendValues(jobId, originalTableName, keyValue, fieldName, fieldFiendlyName, dataType, value,
+                        _client.SendValues(jobId, originalTableName, keyValue, fieldName, fieldFriendlyName, dataType, value,
                             "Excel");
                     }
 
@@ -206,10 +206,10 @@ namespace TalvaVex
                                 allowUpdate = false;
                         }
 
-                        var intxt = Utils.ConvertNumberToWords(value);
+                        var inWordsValue = Utils.ConvertNumberToWords(value);
 
                         await BackgroundUpdate.ValidateNUpdate(exTableName, tableKey, tableKeyValue,
-                            inWordsFields[fieldName], baseDataType, dataType, allowUpdate, intxt, tableKeyValue, reportTemplateId,
+                            inWordsFields[fieldName], baseDataType, dataType, allowUpdate, inWordsValue, tableKeyValue, reportTemplateId,
                             Globals.Ribbons.MainRibbon.shared.Online, instant);
 
                         lock (updateFieldLock)
@@ -241,7 +241,7 @@ namespace TalvaVex
                         try
                         {
                             string wordsField = inWordsFields[fieldName];
-                            SetCellValue(tableKeyValue, exTableName, tableKeyValue, wordsField, intxt, true);
+                            SetCellValue(tableKeyValue, exTableName, tableKeyValue, wordsField, inWordsValue, true);
                         }
                         catch
                         {
@@ -252,16 +252,16 @@ namespace TalvaVex
 
         private async void Application_SheetSelectionChange(object sh, Range targetRange)
         {
-            var s = new SelectionChangeContext(this, targetRange);
+            var context = new SelectionChangeContext(this, targetRange);
             if (Common.DocumentHelper.GetSkipAllElbeZoEvents(Application.ActiveWorkbook))
                 return;
             Worksheet worksheet = (Worksheet) sh;
             Workbook activeWorkbook = Application.ActiveWorkbook;
-            s.jobID = Common.DocumentHelper.ReadDocumentProperty(activeWorkbook, "JobID");
-            s.reportTemplateID = Common.DocumentHelper.ReadDocumentProperty(activeWorkbook, "ReportTemplateID");
-            if (s.jobID == null)
+            context.jobID = Common.DocumentHelper.ReadDocumentProperty(activeWorkbook, "JobID");
+            context.reportTemplateID = Common.DocumentHelper.ReadDocumentProperty(activeWorkbook, "ReportTemplateID");
+            if (context.jobID == null)
                 return;
-            if (s.reportTemplateID == null)
+            if (context.reportTemplateID == null)
                 return;
 
             var selectionNumber = Interlocked.Increment(ref selectionChange);
@@ -271,7 +271,7 @@ namespace TalvaVex
                 return;
 
             var timer = new DebugTimer("Cell selection chage");
-            SelectFieldForRange(ref s);
+            SelectFieldForRange(ref context);
             timer.Stop();
         }
     }

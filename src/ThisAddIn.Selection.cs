@@ -27,26 +27,26 @@ namespace TalvaVex
             }
         }
 
-        private void SelectFieldForRange(ref SelectionChangeContext available)
+        private void SelectFieldForRange(ref SelectionChangeContext context)
         {
             WorkbookData wbData;
 
             try
             {
-	            wbData = this._workbookData[available.jobID+"-"+available.reportTemplateID];
+	            wbData = this._workbookData[context.jobID+"-"+context.reportTemplateID];
             }
             catch
             {
 	            return;
             }
 
-	        if (available.targetRange.Cells.Count == 1)
+	        if (context.targetRange.Cells.Count == 1)
 	        {
 		        try
 		        {
 			        wbData.TreePanelModel.CurControlId = "-1";
 
-			        string name = available.targetRange.Name.NameLocal;
+			        string name = context.targetRange.Name.NameLocal;
 			        string newName;
 			        if (wbData.names2Tags.TryGetValue(name, out newName))
 			        {
@@ -57,7 +57,7 @@ namespace TalvaVex
 
 			        wbData.TreePanelModel.CurControlId = components[1];
 			        wbData.EditorModel.CurField = FieldFactory.GetField((components[2] + components[4]), wbData.JobId);
-			        this.UpdateFieldValue(false, available.jobID);
+			        this.UpdateFieldValue(false, context.jobID);
 		        }
 		        catch
 		        {
@@ -68,12 +68,12 @@ namespace TalvaVex
 		        return;
 	        }
 
-	        if (available.targetRange.Cells.MergeCells.GetType().Name != "DBNull" && available.targetRange.Cells.MergeCells)
+	        if (context.targetRange.Cells.MergeCells.GetType().Name != "DBNull" && context.targetRange.Cells.MergeCells)
 	        {
 		        wbData.TreePanelModel.CurControlId = "-1";
 		        try
 		        {
-			        string name = available.targetRange.Cells[1].Name.NameLocal;
+			        string name = context.targetRange.Cells[1].Name.NameLocal;
 			        string newName;
 			        if (wbData.names2Tags.TryGetValue(name, out newName))
 			        {
@@ -84,7 +84,7 @@ namespace TalvaVex
 
 			        wbData.TreePanelModel.CurControlId = components[1];
 			        wbData.EditorModel.CurField = FieldFactory.GetField((components[2] + components[4]), wbData.JobId);
-			        this.UpdateFieldValue(false, available.jobID);
+			        this.UpdateFieldValue(false, context.jobID);
 		        }
 		        catch
 		        {

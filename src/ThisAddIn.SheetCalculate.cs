@@ -31,11 +31,11 @@ namespace TalvaVex
             #region wait to process after sheet calcs complete
 
             sheetFired++;
-            var _sheetFired = sheetFired;
+            var calculationNumber = sheetFired;
             // wait 200ms
             await System.Threading.Tasks.Task.Delay(200);
             // if calculation events still firing, just exit
-            if (_sheetFired != sheetFired)
+            if (calculationNumber != sheetFired)
                 return;
 
             #endregion
@@ -48,10 +48,10 @@ namespace TalvaVex
             // Process the right backs on each worksheet in the current workbook
             var cellsToUpdate = 0;
             sw.Report($"Processing workbooks: {WorksheetsToProcess.Keys.Count}");
-            foreach (var workbook1 in WorksheetsToProcess.Keys)
+            foreach (var workbookToProcess in WorksheetsToProcess.Keys)
             {
                 cellsToUpdate = 0;
-                string jobId = TalvaVex.Common.DocumentHelper.ReadDocumentProperty(workbook1, "JobID");
+                string jobId = TalvaVex.Common.DocumentHelper.ReadDocumentProperty(workbookToProcess, "JobID");
                 // get the workbookData for the process data
                 TalvaVex.Common.WorkbookData workbookData;
                 string templateId;
@@ -59,7 +59,7 @@ namespace TalvaVex
                 {
                     // templateId
                     // reportTemplate element -> workbookData
-                    templateId = TalvaVex.Common.DocumentHelper.ReadDocumentProperty(workbook1, "ReportTemplateID");
+                    templateId = TalvaVex.Common.DocumentHelper.ReadDocumentProperty(workbookToProcess, "ReportTemplateID");
                     if (templateId == null || jobId == null) // not a workbook with Cell Trace elements
                         continue;
                     workbookData = _workbookData[jobId + "-" + templateId];
@@ -69,17 +69,17 @@ namespace TalvaVex
                 catch
                 { continue; }
 
-                sw.Report($"With worksheets to process: {WorksheetsToProcess[workbook1].Count}");
-                for (var i = 0; i < WorksheetsToProcess[workbook1].Count; i++)
+                sw.Report($"With worksheets to process: {WorksheetsToProcess[workbookToProcess].Count}");
+                for (var i = 0; i < WorksheetsToProcess[workbookToProcess].Count; i++)
                 {
-                    var worksheet1 = WorksheetsToProcess[workbook1][i];
-                    sw.Report("Processing worksheet: " + worksheet1.Name);
+                    var worksheetToProcess = WorksheetsToProcess[workbookToProcess][i];
+                    sw.Report("Processing worksheet: " + worksheetToProcess.Name);
                     try
                     {
-                        var xxx = workbook1.Worksheets[worksheet1.Name]; // this seems to throw an exception if the worksheet is removed
+                        _ = workbookToProcess.Worksheets[worksheetToProcess.Name]; // this seems to throw an exception if the worksheet is removed
                     }
                     catch { continue; }
-                    var codeName = GetSheetCodeName(worksheet1);
+                    var codeName = GetSheetCodeName(worksheetToProcess);
                     if (workbookData.vpRightBacks.ContainsKey(codeName))
                     {
                         var cells = workbookData.vpRightBacks[codeName].Keys.ToArray(); // set of right backs for this worksheet
@@ -91,7 +91,7 @@ namespace TalvaVex
                             {
                                 // right back has a new value
                                 if (cell.CellRef.HasFormula && Application.WorksheetFunction.IsError(cell.CellRef)) continue;
-                                var newVal = CheckCellNUpdate(workbookData, cell.CellRef, cell.Value, jobId, workbook1, true, cell.Name);
+                                var newVal = CheckCellNUpdate(workbookData, cell.CellRef, cell.Value, jobId, workbookToProcess, true, cell.Name);
                                 if (newVal != null)
                                 {
                                     cell.Value = newVal; // copy from new WorkbookData aquired from the DB to the current WorkbookData
@@ -102,7 +102,7 @@ namespace TalvaVex
                             catch { }
                         }
                         // remove processed Worksheet
-                        WorksheetsToProcess[workbook1].Remove(worksheet1);
+                        WorksheetsToProcess[workbookToProcess].Remove(worksheetToProcess);
                         i--;
                         sw.Report($"{cellsToUpdate} changes");
                     }

@@ -153,8 +153,7 @@ namespace TalvaVex
 
         public void CurrentExcelDoc_SheetChange(object Sh, Range TargetRange)
         {
-            var appl = Application;
-            var oBook = appl.ActiveWorkbook;
+            var oBook = Application.ActiveWorkbook;
             var jobID = oBook.ReadDocumentProperty("JobID");
             var reportTemplateID = oBook.ReadDocumentProperty("ReportTemplateID");
 
@@ -190,7 +189,7 @@ namespace TalvaVex
             var aSheet = (Worksheet)Sh;
             var workbook = Application.ActiveWorkbook;
 
-            void debug()
+            void ProcessChangedCells()
             {
                 try
                 {
@@ -217,8 +216,7 @@ namespace TalvaVex
                                 string updatedValue = null;
                                 if (!Application.WorksheetFunction.IsError(firstCell))
                                 {
-                                    var editMode = false;
-                                    updatedValue = CheckCellNUpdate(wbData, TargetRange, changedValue, jobID, workbook, editMode, cellName, true, true);
+                                    updatedValue = CheckCellNUpdate(wbData, TargetRange, changedValue, jobID, workbook, false, cellName, true, true);
                                     if (updatedValue != null)
                                     {
                                         wbData.NamedRangeValues[cellName] = updatedValue;
@@ -241,8 +239,7 @@ namespace TalvaVex
                             }
                             else
                             {
-                                var editMode = false;
-                                var updatedValue = CheckCellNUpdate(wbData, TargetRange, changedValue, jobID, workbook, editMode, cellName, true, true);
+                                var updatedValue = CheckCellNUpdate(wbData, TargetRange, changedValue, jobID, workbook, false, cellName, true, true);
                                 if (updatedValue != null)
                                 {
                                     wbData.NamedRangeValues[cellName] = updatedValue;
@@ -348,7 +345,7 @@ namespace TalvaVex
                 if (TargetRange.Rows.Count != aSheet.Rows.Count && TargetRange.Columns.Count != aSheet.Columns.Count)
                 {
                     var timer = new DebugTimer("Processing cell changes");
-                    debug();
+                    ProcessChangedCells();
                     timer.Stop();
                 }
             }
@@ -363,8 +360,8 @@ namespace TalvaVex
 
         private void ProcessNamedRanges(string jobID, string reportTemplateID, Workbook workbook, WorkbookData wbData)
         {
-            var externalFilters = new List<string>();
-            var namedRangeValues = wbData.NamedRangeValues.Keys.ToArray();
+            var removedNames = new List<string>();
+            var namedRangeNames = wbData.NamedRangeValues.Keys.ToArray();
             try
             {
                 var cardMode = Essential.GetCardNumberFormatMode(jobID);
@@ -380,7 +377,7 @@ namespace TalvaVex
                     _namedRanges.Add(workbook, nameRanges);
                 }
                 var workbookNames = workbook.Names;
-                foreach (var key in namedRangeValues)
+                foreach (var key in namedRangeNames)
                 {
                     var parts = key.Split('.');
                     var field = FieldFactory.GetField(parts[2] + parts[4], jobID);
@@ -389,7 +386,7 @@ namespace TalvaVex
                         continue;
                     }
 
-                    var fieldIsEmpty = true;
+                    var nameRemoved = true;
                     Name name = null;
                     if (nameRanges.ContainsKey(key))
                     {
@@ -412,7 +409,7 @@ namespace TalvaVex
                         try
                         {
                             var range = name.RefersToRange;
-                            fieldIsEmpty = false;
+                            nameRemoved = false;
                             var changedValue = wbData.NamedRangeValues[key];
                             var docText = PrepareDocTextForConflictCheck(range, field);
                             if (wbData.SelectedRanges.Keys.Contains(key) && ConflictFinder.IsConflict(docText, changedValue, field, cardMode))
@@ -432,11 +429,11 @@ namespace TalvaVex
                                 UpdateField(jobID, key, parts, docText, true, false, true).Wait();
                                 
                                 UpdateInWordsField(parts[5], workbook, docText, false, true).Wait();
-                                var f = field.AssociatedInWordsField;
-                                if (f != null)
+                                var inWordsField = field.AssociatedInWordsField;
+                                if (inWordsField != null)
                                 {
-                                    f.Value = field.Value.ToWords(Convert.ToInt32(jobID));
-                                    SetCellValue(f.JobID, f.Table, f.KeyId, f.FieldName, f.Value);
+                                    inWordsField.Value = field.Value.ToWords(Convert.ToInt32(jobID));
+                                    SetCellValue(inWordsField.JobID, inWordsField.Table, inWordsField.KeyId, inWordsField.FieldName, inWordsField.Value);
                                 }
                             }
                         }
@@ -446,17 +443,17 @@ namespace TalvaVex
                         }
                     }
 
-                    if (fieldIsEmpty)
+                    if (nameRemoved)
                     {
                         field.RemoveControl(parts[1]);
                         wbData.TreePanelModel.CurControlId = "-1";
                         wbData.EditorModel.CurField = null;
-                        externalFilters.Add(key);
+                        removedNames.Add(key);
                     }
                 }
                 BulkUpdate(jobID, reportTemplateID);
 
-                foreach (var ef in externalFilters)
+                foreach (var ef in removedNames)
                 {
                     wbData.NamedRangeValues.Remove(ef);
                 }
@@ -494,8 +491,8 @@ namespace TalvaVex
             }
             var timer = new DebugTimer("Cell selection chage");
             
-            var available = new SelectionChangeContext(this, targetRange) { jobID = jobID, reportTemplateID = reportTemplateID };
-            SelectFieldForRange(ref available);
+            var context = new SelectionChangeContext(this, targetRange) { jobID = jobID, reportTemplateID = reportTemplateID };
+            SelectFieldForRange(ref context);
             timer.Stop();
         }
     }
