@@ -35,41 +35,40 @@ namespace TalvaVex {
             if (cellName == null || !AFTag.Test(cellName))
                 return null;
 
-            string[] inTag = cellName.Split('.'); //{ AF1.1.Description.3.0.1.exec}
-            var field = FieldFactory.GetField(inTag[2] + inTag[4], jobID);
+            string[] tagParts = cellName.Split('.'); //{ AF1.1.Description.3.0.1.exec}
+            var field = FieldFactory.GetField(tagParts[2] + tagParts[4], jobID);
             if (field == null)
                 throw new Exception("No field");
 
             string cur_val = PrepareDocTextForConflictCheck(cell, field);
 
-            EditorVM editorModel = wbData.EditPanelVM.EditorVM;
-            if (oldval != cur_val || editorModel.UseFormula &&
+            EditorVM editorVM = wbData.EditPanelVM.EditorVM;
+            if (oldval != cur_val || editorVM.UseFormula &&
                 // the change caused by focusing a field on clicking its cell is applied to the field value too
-                Application?.ActiveCell[Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing] == cell[Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing]
-                && editorModel.EditorModel.CurField.Value == cur_val)
+                Application?.ActiveCell.get_Address(Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing) == cell.get_Address(Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing)
+                && editorVM.EditorModel.CurField.Value == cur_val)
             {
                 field.Value = cur_val; //not to trigger update during set
 
                 UpdateTabs(field, wbData);
 
-                string datatype = field.DataType;
                 if (!readOnly)
                     SetCellValue(jobID, field.Table, field.KeyId, field.FieldName, cur_val, false);
 
-                if (datatype == "Date" || datatype == "DateTime" || datatype == "ExactDateTime")
+                if (field.DataType == "Date" || field.DataType == "DateTime" || field.DataType == "ExactDateTime")
                 {
-                    Task t = UpdateField(jobID, cellName, inTag, Convert.ToString(cell.Value2), true, instant, updateStatus);
+                    Task t = UpdateField(jobID, cellName, tagParts, Convert.ToString(cell.Value2), true, instant, updateStatus);
                     if (!instant) // always wait for non background task
                         t.Wait();
                 }
                 else
                 {
-                    Task t = UpdateField(jobID, cellName, inTag, cur_val, true, instant, updateStatus);
+                    Task t = UpdateField(jobID, cellName, tagParts, cur_val, true, instant, updateStatus);
                     if (!instant) // always wait for non background task
                         t.Wait();
                 }
 
-                Task t1 = UpdateInWordsField(inTag[5], workbook, cur_val, instant, updateStatus);
+                Task t1 = UpdateInWordsField(tagParts[5], workbook, cur_val, instant, updateStatus);
                 if (!instant) // always wait for non background task
                     t1.Wait();
                 return cur_val;
@@ -105,10 +104,10 @@ namespace TalvaVex {
                     {
                         if ((cell.Name.Name as string).StartsWith("AF.") && (cell.Formula as string).StartsWith("="))
                         {
-                            var infos = (cell.Name.Name as string).Split('.');
-                            var af_num = infos[3];
-                            var field_code = infos[5];
-                            cell.AddComment("VPRightBack." + af_num + "." + field_code);
+                            var parts = (cell.Name.Name as string).Split('.');
+                            var table = parts[3];
+                            var fieldName = parts[5];
+                            cell.AddComment("VPRightBack." + table + "." + fieldName);
                         }
                     }
                     catch {
@@ -119,8 +118,8 @@ namespace TalvaVex {
 
         private void HandleChangedChunksAndCharts(WorkbookData wbData)
         {
-            chchUpdateSequance++;
-            int sequence = chchUpdateSequance;
+            chunksAndChartsUpdateSequence++;
+            int sequence = chunksAndChartsUpdateSequence;
             if (!Settings.IsRTSyncEnabled)
                 return;
 
@@ -136,7 +135,7 @@ namespace TalvaVex {
                 timer.Stop();
                 return;
             }
-            if (sequence < chchUpdateSequance)
+            if (sequence < chunksAndChartsUpdateSequence)
             {
                 VPLogger.Debug(sequence.ToString() + " Checking chunks' changes -- exited, knoked out by next call (2)");
                 timer.Stop();
@@ -154,7 +153,7 @@ namespace TalvaVex {
                 timer.Stop();
                 return;
             }
-            if (sequence < chchUpdateSequance)
+            if (sequence < chunksAndChartsUpdateSequence)
             {
                 VPLogger.Debug(sequence.ToString() + " Checking chunks' changes -- exited, knoked out by next call (4)");
                 timer.Stop();
@@ -168,7 +167,7 @@ namespace TalvaVex {
                 timer.Stop();
                 return;
             }
-            if (sequence < chchUpdateSequance)
+            if (sequence < chunksAndChartsUpdateSequence)
             {
                 VPLogger.Debug(sequence.ToString() + " Checking chunks' changes -- exited, knoked out by next call (6)");
                 timer.Stop();

@@ -37,7 +37,7 @@ namespace TalvaVex
                 return;
 
             System.Threading.Tasks.Task t = null;
-            ThisAddIn.hasFieldTableLabels = new bool?(SqlCeHelper.HasTable("fieldlabels"));
+            ThisAddIn.hasFieldTableLabels = SqlCeHelper.HasTable("fieldlabels");
             if (ThisAddIn.hasFieldTableLabels.GetValueOrDefault())
             {
                 this.langInfos = Essential.GetLanguageInfos(CultureInfo.DefaultThreadCurrentUICulture);
@@ -187,9 +187,9 @@ namespace TalvaVex
                     var cardModeText = Essential.GetCardNumberFormatMode(jobID.ToString());
                     if (wbData != null && treeBuilder != null)
                     {
-                        int names = workbook.Names.Count;
-                        Dictionary<string, List<string>> dicAddress = new Dictionary<string, List<string>>();
-                        for (int index = 1; index <= names; ++index)
+                        int nameCount = workbook.Names.Count;
+                        Dictionary<string, List<string>> namesByAddress = new Dictionary<string, List<string>>();
+                        for (int index = 1; index <= nameCount; ++index)
                         {
                             Microsoft.Office.Interop.Excel.Name named = workbook.Names.Item(index, Type.Missing, Type.Missing);
                             Microsoft.Office.Interop.Excel.Range rng = null;
@@ -202,15 +202,15 @@ namespace TalvaVex
                                 continue;
                             }
                             string name = named.Name;
-                            string addressForDicAddresss = rng.Worksheet.CodeName + "!" + rng.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing);
+                            string address = rng.Worksheet.CodeName + "!" + rng.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing);
 
-                            List<string> names2tagsList;
-                            if (!dicAddress.TryGetValue(addressForDicAddresss, out names2tagsList))
+                            List<string> namesAtAddress;
+                            if (!namesByAddress.TryGetValue(address, out namesAtAddress))
                             {
-                                names2tagsList = new List<string>();
-                                dicAddress.Add(addressForDicAddresss, names2tagsList);
+                                namesAtAddress = new List<string>();
+                                namesByAddress.Add(address, namesAtAddress);
                             }
-                            names2tagsList.Add(name);
+                            namesAtAddress.Add(name);
 
                             string[] nameArray = name.Split('.');
                             if (nameArray.Length == 7 && nameArray[0] == "AF" && !wbData.NamedRangeValues.ContainsKey(name))
@@ -220,8 +220,7 @@ namespace TalvaVex
 
                                 try
                                 {
-                                    FieldBase sw = FieldFactory.GetField(nameArray[2] + nameArray[4], jobID.ToString()) ?? treeBuilder?.LoadSpecialField(nameArray[5], nameArray[4], nameArray[4], nameArray[3]);
-                                    FieldBase f = sw;
+                                    FieldBase f = FieldFactory.GetField(nameArray[2] + nameArray[4], jobID.ToString()) ?? treeBuilder?.LoadSpecialField(nameArray[5], nameArray[4], nameArray[4], nameArray[3]);
                                     if (f == null)
                                     {
                                         ElbeZo_Office_Plugin_Library.Common.ExceptionPublisher.PublishMessage($"{name} can not be used to find field in pre conflictFinder loop");
@@ -248,7 +247,7 @@ namespace TalvaVex
                                         f.hasFormula = true;
                                         f.IsUpdatable = false;
                                     }
-                                    if (!f.IsExcludeConflict && !this.Application.WorksheetFunction.IsError((object)rng))
+                                    if (!f.IsExcludeConflict && !this.Application.WorksheetFunction.IsError(rng))
                                         conflictFinder.FindConflict(cellText, f, cardModeText);
 
                                     wbData.NamedRangeValues.Add(name, cellText);
@@ -257,9 +256,9 @@ namespace TalvaVex
                                     wbData.VPRangeData.Add(new RangeData()
                                     {
                                         Left = rng.Column,
-                                        Right = ((Microsoft.Office.Interop.Excel.Range)rng.Columns).Count + rng.Column,
+                                        Right = rng.Columns.Count + rng.Column,
                                         Top = rng.Row,
-                                        Bottom = ((Microsoft.Office.Interop.Excel.Range)rng.Rows).Count + rng.Row,
+                                        Bottom = rng.Rows.Count + rng.Row,
                                         Name = name,
                                         WorksheetIndex = rng.Worksheet.Index,
                                         Range = rng
@@ -273,7 +272,7 @@ namespace TalvaVex
                             }
                         }
 
-                        foreach (var items in dicAddress.Values)
+                        foreach (var items in namesByAddress.Values)
                         {
                             if (items.Count > 1)
                             {

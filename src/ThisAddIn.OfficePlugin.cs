@@ -31,7 +31,6 @@ namespace TalvaVex
             try
             {
                 var workingAreaKey = $"{jobId}-{reportTemplateID}";
-                var ws = this.Application.ActiveWorkbook;
                 var wad = _workbookData[workingAreaKey];
                 var scale = WindowsUtilityFunctions.GetDisplayScaleFactor((IntPtr)this.Application.ActiveWindow.Hwnd);
                 CustomTaskPane leftTaskPane = null;
@@ -182,15 +181,13 @@ namespace TalvaVex
             var jobIdStr = DocumentHelper.ReadDocumentProperty(this.Application.ActiveWorkbook, "JobID");
             var jobId = int.Parse(jobIdStr);
 
-            var excelWorkbook = this.Application.ActiveWorkbook;
-            var currentWindow = this.Application.Selection;
 
             return _workbookData[$"{jobId}-{reportTemplateId}"].EditPanelVM;
         }
 
         public object GetExtendedEditPanelVM(string jobId, EditorModel editorModel)
         {
-            var epvmObj = new EditPanelVMExcel(jobId.ToString())
+            var epvmObj = new EditPanelVMExcel(jobId)
             {
                 EditorVM = {EditorModel = editorModel}
             };

@@ -78,12 +78,12 @@ namespace TalvaVex
             }
             else
             {
-                string targetRange = "AF." + ((VPObject)field).ID + "." + field.FieldId + "." + field.Table + "." + field.KeyId + "." + field.FieldName + "." + field.DataType;
-                UpdateField(jobId, targetRange, targetRange.Split('.'), val, (field.DataType == "Date" || field.DataType == "DateTime" || field.DataType == "ExactDateTime" ? false : true), true, true);
+                string rangeName = "AF." + field.ID + "." + field.FieldId + "." + field.Table + "." + field.KeyId + "." + field.FieldName + "." + field.DataType;
+                UpdateField(jobId, rangeName, rangeName.Split('.'), val, (field.DataType == "Date" || field.DataType == "DateTime" || field.DataType == "ExactDateTime" ? false : true), true, true);
             }
 
             // IF VALUE CHANGED calculate InWords
-            FieldBase inWordsField = field.AssociatedInWordsField as FieldBase;
+            FieldBase inWordsField = field.AssociatedInWordsField;
             if (inWordsField != null)
             {
                 inWordsField.Value = ElbeZo_Office_Plugin_Library.Common.Extensions.ToWords(field.Value, Convert.ToInt32(jobId));
@@ -103,28 +103,28 @@ namespace TalvaVex
                 return cells;
             }
 
-            foreach (string className in field.Controls.ToList())
+            foreach (string controlId in field.Controls.ToList())
             {                
-                string attName1 = "AF." + className + "." + field.FieldId + "." + field.Table + "." + field.KeyId + "." + field.FieldName + "." + field.BaseDataType;
+                string rangeName = "AF." + controlId + "." + field.FieldId + "." + field.Table + "." + field.KeyId + "." + field.FieldName + "." + field.BaseDataType;
                 try 
                 { 
-                    Name na = Globals.ThisAddIn.Application.Names.Item(attName1, Type.Missing, Type.Missing);
-                    Range nr = na.RefersToRange;
-                    if(nr != null)
+                    Name name = Globals.ThisAddIn.Application.Names.Item(rangeName, Type.Missing, Type.Missing);
+                    Range cell = name.RefersToRange;
+                    if(cell != null)
                     {                        
-                        cells.Add(nr);
+                        cells.Add(cell);
                     }
                 }
                 catch(COMException)
                 {
-                    attName1 = "AF." + className + "." + field.FieldId + "." + field.Table + "." + field.KeyId + "." + field.FieldName + "." + field.DataType;
+                    rangeName = "AF." + controlId + "." + field.FieldId + "." + field.Table + "." + field.KeyId + "." + field.FieldName + "." + field.DataType;
                     try
                     {
-                        Name na = Globals.ThisAddIn.Application.Names.Item(attName1, Type.Missing, Type.Missing);
-                        Range nr = na.RefersToRange;
-                        if(nr != null)
+                        Name name = Globals.ThisAddIn.Application.Names.Item(rangeName, Type.Missing, Type.Missing);
+                        Range cell = name.RefersToRange;
+                        if(cell != null)
                         {
-                            cells.Add(nr);
+                            cells.Add(cell);
                         }
                     }
                     catch
@@ -142,12 +142,12 @@ namespace TalvaVex
 
         public void SelectCellWithNameId(string id)
         {
-            foreach(Name f1 in this.Application.ActiveWorkbook.Names)
+            foreach(Name name in this.Application.ActiveWorkbook.Names)
             {
-                if(f1.Name.StartsWith("AF.") && f1.Name.Split('.')[1] == id)
+                if(name.Name.StartsWith("AF.") && name.Name.Split('.')[1] == id)
                 {
-                    f1.RefersToRange.Worksheet.Select(Type.Missing); 
-                    f1.RefersToRange.Select();
+                    name.RefersToRange.Worksheet.Select(Type.Missing); 
+                    name.RefersToRange.Select();
                     break;
                 }
             }
@@ -163,25 +163,24 @@ namespace TalvaVex
             string idStr = "";
             try
             {
-                Workbook AWB = this.Application.ActiveWorkbook;
                 if (this.Application.Selection is Range)
                 {
                     Range sel = ((Range)this.Application.Selection);
                     WorkbookData wbData = _workbookData[jobId + "-" + reportTemplateID];             
-                    List<Range> r = null;                    
+                    List<Range> boundRanges = null;                    
 
                     int nextID = ++wbData.NumberOfAFFields;
-                    r = new List<Range>();
+                    boundRanges = new List<Range>();
 
                     if (wbData.VPRanges.Count > 0)
                     {
-                        foreach (Range Rnge in wbData.VPRanges.ToArray())
+                        foreach (Range range in wbData.VPRanges.ToArray())
                         {
                             try
                             {
-                                if (Rnge.Worksheet.Name == sel.Worksheet.Name && Rnge[Type.Missing, Type.Missing, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing] == sel[Type.Missing, Type.Missing, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing])
+                                if (range.Worksheet.Name == sel.Worksheet.Name && range.get_Address(Type.Missing, Type.Missing, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing) == sel.get_Address(Type.Missing, Type.Missing, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing))
                                 {
-                                    r.Add(Rnge);
+                                    boundRanges.Add(range);
                                 }
                             }
                             catch
@@ -190,7 +189,7 @@ namespace TalvaVex
                             }
                         }
                     }                   
-                    if (r != null && r.Count() == 0)
+                    if (boundRanges != null && boundRanges.Count() == 0)
                     {
                         sel.Value2 = field.Value;
                         string name = "AF." + wbData.NumberOfAFFields + "." + field.FieldId + "." + field.Table + "." + field.KeyId + "." + field.FieldName + "." + field.DataType;
@@ -512,7 +511,6 @@ namespace TalvaVex
             }
 
             string key = jobId + "-" + reportTemplateID;
-            Workbook AWB = this.Application.ActiveWorkbook;
             WorkbookData wbData = _workbookData[key];
 
             PanelsShared panelShared = new PanelsShared(jobId, reportTemplateID, wbData, this, wn);

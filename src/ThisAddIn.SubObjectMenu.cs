@@ -63,7 +63,7 @@ namespace TalvaVex
                 ds.Tables[0].Rows.Add(dr);
                 ds.Tables[0].Rows[0]["JobID"] = wbData.JobId;
                 ds.Tables[0].Rows[0]["_Record_Action"] = "A";
-                string subObjectGuid = (Guid.NewGuid()).ToString();
+                string subObjectGuid = Guid.NewGuid().ToString();
                 ds.Tables[0].Rows[0]["SubObjectGUID"] = subObjectGuid;
 
                 var logTable = DataSetHelper.GetUserLogDataSet().Tables[0].Copy();
@@ -82,28 +82,28 @@ namespace TalvaVex
                     SqlCeHelper._ExecNonQuery("insert into " + so.TblName + " (" + idColumnName + ", JobID, SubObjectGUID) values('" + key + "', '" + (wbData.JobId ?? "").Replace("'", "''") + "','" + subObjectGuid + "')");
                 }
                 // Adding to table
-                System.Data.DataTable dt = LookupHelper.GetTableFromQuery(string.Format("select top 1 * from subobjects where childTableName='{0}'", so.TblName.Replace("'", "''")), so.TblName);
+                System.Data.DataTable subObjectTable = LookupHelper.GetTableFromQuery(string.Format("select top 1 * from subobjects where childTableName='{0}'", so.TblName.Replace("'", "''")), so.TblName);
 
-                TreeBuilder tb = new TreeBuilder(wbData.JobId);
+                TreeBuilder treeBuilder = new TreeBuilder(wbData.JobId);
                 string subObjectId = "";
-                if (dt != null && dt.Rows.Count > 0)
+                if (subObjectTable != null && subObjectTable.Rows.Count > 0)
                 {
-                    subObjectId = dt.Rows[0]["SubObjectID"].ToString();
+                    subObjectId = subObjectTable.Rows[0]["SubObjectID"].ToString();
                 }
-                string userType = tb.GetUserType();
+                string userType = treeBuilder.GetUserType();
                 bool isMasterUser = userType == "IsMasterUser";
                 bool isAdmin = userType == "IsAdmin";
                 int dataEntTemplateId = LookupHelper.GetDataEntryTemplateID(wbData.JobId);
 
-				string query = tb.CreateFieldQuery(subObjectId, dataEntTemplateId, isMasterUser, isAdmin);
+				string query = treeBuilder.CreateFieldQuery(subObjectId, dataEntTemplateId, isMasterUser, isAdmin);
 
-                System.Data.DataTable dt2 = LookupHelper.GetTableFromQuery(query, tblName);
+                System.Data.DataTable fieldTable = LookupHelper.GetTableFromQuery(query, tblName);
 
                 List<FieldBase> fields = new List<FieldBase>();
                 List<string> mappingFields = new List<string>();
-                foreach (DataRow dr2 in dt2.Rows)
+                foreach (DataRow fieldRow in fieldTable.Rows)
                 {
-                    FieldBase field = AddField(wbData.JobId, dr2, key.ToString(), "", key.ToString(), key.ToString(), "");
+                    FieldBase field = AddField(wbData.JobId, fieldRow, key.ToString(), "", key.ToString(), key.ToString(), "");
                     fields.Add(field);
 
                 }
@@ -113,31 +113,31 @@ namespace TalvaVex
                 {
                     try
                     {
-                        string scp = nm.Name;
-                        if (scp.StartsWith(so.TblName))
+                        string rangeName = nm.Name;
+                        if (rangeName.StartsWith(so.TblName))
                         {
                             Excel.Range current = nm.RefersToRange;
-                            tableRanges.Add(scp,current);
+                            tableRanges.Add(rangeName,current);
                             try
                             {
-                                Excel.Range wsRan = wbData.Template.Names.Item(scp, Type.Missing, Type.Missing).RefersToRange;
-                                int ws_rowsCount = wsRan.Rows.Count;
-                                int cPos = current.Row + current.Rows.Count;
+                                Excel.Range templateRange = wbData.Template.Names.Item(rangeName, Type.Missing, Type.Missing).RefersToRange;
+                                int templateRowCount = templateRange.Rows.Count;
+                                int insertRow = current.Row + current.Rows.Count;
 
-                                for (int i = 0; i < ws_rowsCount; i++)
+                                for (int i = 0; i < templateRowCount; i++)
                                 {
-                                    current.Worksheet.Rows[cPos].Insert(Excel.XlInsertShiftDirection.xlShiftDown);
+                                    current.Worksheet.Rows[insertRow].Insert(Excel.XlInsertShiftDirection.xlShiftDown);
                                 }
                                 wbData.WorksheetTracker.Update(current.Worksheet);
-                                Excel.Range firstPasteCell = current.Worksheet.Cells[cPos, wsRan.Column];
+                                Excel.Range firstPasteCell = current.Worksheet.Cells[insertRow, templateRange.Column];
 
-                                Excel.Range lastPasteCell = current.Worksheet.Cells[cPos + wsRan.Rows.Count - 1, wsRan.Column + wsRan.Columns.Count - 1];
+                                Excel.Range lastPasteCell = current.Worksheet.Cells[insertRow + templateRange.Rows.Count - 1, templateRange.Column + templateRange.Columns.Count - 1];
 
                                 Excel.Range pasteRange = current.Worksheet.Cells.get_Range(firstPasteCell, lastPasteCell);
 
                                 Excel.Range copyStart = current.Worksheet.Cells[current.Row, current.Column];
 
-                                Excel.Range copyEnd = current.Worksheet.Cells[current.Row + wsRan.Rows.Count - 1, current.Column + wsRan.Columns.Count - 1];
+                                Excel.Range copyEnd = current.Worksheet.Cells[current.Row + templateRange.Rows.Count - 1, current.Column + templateRange.Columns.Count - 1];
                                 current.Worksheet.Cells.get_Range(copyStart, copyEnd).Copy(pasteRange);
                                 soLocal.ranges.Add(pasteRange);
                                 newSoRanges.Add(pasteRange, soLocal);
@@ -145,7 +145,7 @@ namespace TalvaVex
                                 int ix = 0;
                                 foreach (Excel.Range cell in pasteRange)
                                 {
-                                    string rngname = (string)wbData.vpRanges[so.TblName].rangeNames[ix];
+                                    string rngname = wbData.vpRanges[so.TblName].rangeNames[ix];
 
                                     if (!cell.HasFormula)
                                     {
@@ -156,11 +156,11 @@ namespace TalvaVex
                                     }
                                     if (rngname.Length > 0)
                                     {
-                                        string[] temp = rngname.Split('.');
+                                        string[] nameParts = rngname.Split('.');
                                         wbData.highestCellID += 1;
-                                        temp[1] = wbData.highestCellID.ToString();
-                                        temp[4] = key.ToString();
-                                        rngname = string.Join(".", temp);
+                                        nameParts[1] = wbData.highestCellID.ToString();
+                                        nameParts[4] = key.ToString();
+                                        rngname = string.Join(".", nameParts);
                                         cell.Name = rngname;
 
                                         if (rngname.StartsWith("AF."))
@@ -174,13 +174,13 @@ namespace TalvaVex
                                             wbData.NamedRangeValues.Add(rngname, val.ToString());
                                             foreach (var f in fields)
                                             {
-                                                if (f.FieldId == temp[2])
+                                                if (f.FieldId == nameParts[2])
                                                 {
                                                     f.Controls.Add(rngname.Split('.')[1]);
                                                 }
                                             }
                                             wbData.VPRanges.Add(cell);
-                                            mappingFields.Add(temp[5]);
+                                            mappingFields.Add(nameParts[5]);
                                         }
                                     }
                                     ix++;
@@ -189,12 +189,12 @@ namespace TalvaVex
                                 {
                                     CreateNewNode(so.id, fields, wbData, mappingFields);
                                 }
-                                Excel.Range myRange = wbData.Workbook.Names.Item(so.TblName, Type.Missing, Type.Missing).RefersToRange;
-                                myRange = myRange.Resize[myRange.Rows.Count + 1];
+                                Excel.Range tableRange = wbData.Workbook.Names.Item(so.TblName, Type.Missing, Type.Missing).RefersToRange;
+                                tableRange = tableRange.Resize[tableRange.Rows.Count + 1];
 
-                                myRange.Name = so.TblName;
+                                tableRange.Name = so.TblName;
 
-                                pasteRange.Name = "vpTable." + myRange.Rows.Count + "." + so.TblName + "." + key;
+                                pasteRange.Name = "vpTable." + tableRange.Rows.Count + "." + so.TblName + "." + key;
 
                             }
                             catch (Exception exc)

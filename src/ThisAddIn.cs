@@ -36,7 +36,7 @@ namespace TalvaVex
 		private int sheetFired;
 		private static bool? hasFieldTableLabels;
 		private Dictionary<string, string> langInfos;
-		private int chchUpdateSequance;
+		private int chunksAndChartsUpdateSequence;
 		internal Microsoft.Office.Tools.SmartTagCollection VstoSmartTags;
 		[System.CodeDom.Compiler.GeneratedCode("Microsoft.VisualStudio.Tools.Office.ProgrammingModel.dll", "14.0.0.0")]
 		internal Microsoft.Office.Interop.Excel.Application Application;
@@ -66,9 +66,7 @@ namespace TalvaVex
 		private void RemoveInsertDelete()
 		{
 			Microsoft.Office.Core.CommandBar cm = GetCellContextMenu();
-			int i = 0;
-			i = cm.Controls.Count;
-			for (; i > 0; i--)
+			for (int i = cm.Controls.Count; i > 0; i--)
 			{
 				Microsoft.Office.Core.CommandBarControl c = cm.Controls[i];
 				if (c.Caption == "&Delete..." || c.Caption == "&Insert...")
@@ -133,16 +131,16 @@ namespace TalvaVex
 						TreeNode<VPObject> child = TreeBuilder.ConvertToTreeNodes(tab);
 						List<TreeNodeViewModel> lstChildren = childNode.Children.ToList();
 						// add index, tabid and value
-						TreeNodeViewModel child1 = new TreeNodeViewModel(child, childNode, nodeVM.ContainingTreePanelVM);
-						child1.Node.Value = f;
+						TreeNodeViewModel fieldNode = new TreeNodeViewModel(child, childNode, nodeVM.ContainingTreePanelVM);
+						fieldNode.Node.Value = f;
 						childNode.Children = lstChildren;
-						child1.NodeUsed = cellsfields.Contains(f.FieldName); ;
-						childNode.Node.Children.Add(child1.Node);
+						fieldNode.NodeUsed = cellsfields.Contains(f.FieldName);
+						childNode.Node.Children.Add(fieldNode.Node);
 
 						childNode.Node.Value.KeyID = f.KeyId;
 						childNode.Node.Value.SubKeyID = f.SubKeyID;
 						newNodes.Add(child);
-						lstChildren.Add(child1);
+						lstChildren.Add(fieldNode);
 					}
 
 					List<TreeNodeViewModel> firstLevels = nodeVM.Parent.Children.ToList();
@@ -275,18 +273,18 @@ namespace TalvaVex
 			// delete the rows of all name ranges
 			for (int i = 0; i < so.ranges.Count(); i++)
 			{
-				string ndx = null;
+				string rangeName = null;
 				try
 				{
-					ndx = (string)so.ranges[i].Name.NameLocal;
-					rows.Add(ndx.Split('.')[2]);
+					rangeName = (string)so.ranges[i].Name.NameLocal;
+					rows.Add(rangeName.Split('.')[2]);
 
 					if (startIdx == 0)
-						startIdx = ndx.Split('.')[1].ToInt();
+						startIdx = rangeName.Split('.')[1].ToInt();
 
 					wbData.WorksheetTracker.Update(so.ranges[i].Worksheet);
 					so.ranges[i].EntireRow.Delete();
-					var tabId = ndx.Split('.')[3];
+					var tabId = rangeName.Split('.')[3];
 					if (tabId != null)
 					{
 						wbData.TreePanelViewModel.RemoveNode(tabId, true);
@@ -302,14 +300,14 @@ namespace TalvaVex
 			so.ranges = null;
 			foreach (Microsoft.Office.Interop.Excel.Name nr in wb.Names)
 			{
-				string ndx = nr.Name;
-				if (ndx.StartsWith("vpTable"))
+				string rangeName = nr.Name;
+				if (rangeName.StartsWith("vpTable"))
 				{
-					string[] vtable = ndx.Split('.');
-					if (vtable[1].ToInt() > startIdx && vtable[2].StartsWith(so.TblName))
+					string[] nameParts = rangeName.Split('.');
+					if (nameParts[1].ToInt() > startIdx && nameParts[2].StartsWith(so.TblName))
 					{
-						vtable[1] = (vtable[1].ToInt() - 1).ToString();
-						nr.Name = string.Join(".", vtable);
+						nameParts[1] = (nameParts[1].ToInt() - 1).ToString();
+						nr.Name = string.Join(".", nameParts);
 					}
 				}
 			}
@@ -338,7 +336,7 @@ namespace TalvaVex
 		/// </summary>
 		private bool IsValidValuerNJob(int jobID, int reportTemplateID, int scenarioID, string valuerID, bool isToolBarRender, bool getJobs = false)
 		{
-			bool val1 = false;
+			bool valuerFound = false;
 			int valuerIndex = 0;
 			if (Globals.Ribbons.MainRibbon.cboValuers.Items.Count > 0)
 			{
@@ -346,7 +344,7 @@ namespace TalvaVex
 				{
 					if (item.Tag.ToString() == valuerID)
 					{
-						val1 = true;
+						valuerFound = true;
 						Globals.Ribbons.MainRibbon.cboValuers.SelectedItemIndex = valuerIndex;
 						Globals.Ribbons.MainRibbon.shared.LoadJobs(valuerID, 0);
 						break;
@@ -356,41 +354,32 @@ namespace TalvaVex
 				}
 			}
 
-			if (!val1)
+			if (!valuerFound)
 			{
 				ExceptionPublisher.PublishMessage("No Valuer " + valuerID);
 				return false;
 			}
 
-			bool val2 = false;
+			bool jobFound = false;
 
 			if (Globals.Ribbons.MainRibbon.cboJobs.Items.Count > 0)
 			{
-				int i2 = 0;
+				int jobIndex = 0;
 				foreach (RibbonDropDownItem item in Globals.Ribbons.MainRibbon.cboJobs.Items)
 				{
 					if (item.Tag.ToString() == jobID.ToString())
 					{
-						val2 = true;
-						Globals.Ribbons.MainRibbon.cboJobs.SelectedItemIndex = i2;
+						jobFound = true;
+						Globals.Ribbons.MainRibbon.cboJobs.SelectedItemIndex = jobIndex;
 						Globals.Ribbons.MainRibbon.cboTemplate.Enabled = true;
 
 						using (DataSet valuations = SqlCeHelper._ExecDataSet("SELECT * FROM [Valuations] WITH (nolock) WHERE [JobID] = " + jobID))
 						{
 							if (valuations == null || valuations.Tables.Count == 0 || (valuations.Tables.Count == 1 && valuations.Tables[0].Rows.Count == 0) || (valuations.Tables.Count == 1 && valuations.Tables[0].Rows.Count == 1))
 							{
-								var jobid = Utils.ConvertToInt(Globals.Ribbons.MainRibbon.cboJobs.SelectedItem.Tag.ToString());
-
 								if (!isToolBarRender | getJobs)
 								{
-									bool selecconn = false;
-
 									if (!Globals.Ribbons.MainRibbon.shared.Online)
-									{
-										selecconn = true;
-									}
-
-									if (selecconn)
 									{
 										try
 										{
@@ -398,15 +387,15 @@ namespace TalvaVex
 											string reportTmpWithId = LookupHelper.GetReportTemplateName(reportTemplateID.ToString());
 											if (reportTmpWithId.Length > 0)
 											{
-												int tempIndex = 0;
-												foreach (RibbonDropDownItem item4 in Globals.Ribbons.MainRibbon.cboTemplate.Items)
+												int templateIndex = 0;
+												foreach (RibbonDropDownItem templateItem in Globals.Ribbons.MainRibbon.cboTemplate.Items)
 												{
-													if (item4.Tag.ToString() == reportTmpWithId.Split('^')[1])
+													if (templateItem.Tag.ToString() == reportTmpWithId.Split('^')[1])
 													{
-														Globals.Ribbons.MainRibbon.cboTemplate.SelectedItemIndex = tempIndex;
+														Globals.Ribbons.MainRibbon.cboTemplate.SelectedItemIndex = templateIndex;
 													}
 
-													tempIndex++;
+													templateIndex++;
 												}
 
 												if (Globals.Ribbons.MainRibbon.cboTemplate.SelectedItemIndex > 0)
@@ -432,15 +421,15 @@ namespace TalvaVex
 
 										if (reportTmpWithId.Length > 0)
 										{
-											int i4 = 0;
-											foreach (RibbonDropDownItem item4 in Globals.Ribbons.MainRibbon.cboTemplate.Items)
+											int templateIndex = 0;
+											foreach (RibbonDropDownItem templateItem in Globals.Ribbons.MainRibbon.cboTemplate.Items)
 											{
-												if (item4.Tag.ToString() == reportTmpWithId.Split('^')[1])
+												if (templateItem.Tag.ToString() == reportTmpWithId.Split('^')[1])
 												{
-													Globals.Ribbons.MainRibbon.cboTemplate.SelectedItemIndex = i4;
+													Globals.Ribbons.MainRibbon.cboTemplate.SelectedItemIndex = templateIndex;
 												}
 
-												i4++;
+												templateIndex++;
 											}
 
 											if (Globals.Ribbons.MainRibbon.cboTemplate.SelectedItemIndex > 0)
@@ -463,15 +452,15 @@ namespace TalvaVex
 								string reportTmpWithId = LookupHelper.GetReportTemplateName(reportTemplateID.ToString());
 								if (reportTmpWithId.Length > 0)
 								{
-									int i4 = 0;
-									foreach (RibbonDropDownItem item4 in Globals.Ribbons.MainRibbon.cboTemplate.Items)
+									int templateIndex = 0;
+									foreach (RibbonDropDownItem templateItem in Globals.Ribbons.MainRibbon.cboTemplate.Items)
 									{
-										if (item4.Tag.ToString() == reportTmpWithId.Split('^')[1])
+										if (templateItem.Tag.ToString() == reportTmpWithId.Split('^')[1])
 										{
-											Globals.Ribbons.MainRibbon.cboTemplate.SelectedItemIndex = i4;
+											Globals.Ribbons.MainRibbon.cboTemplate.SelectedItemIndex = templateIndex;
 										}
 
-										i4++;
+										templateIndex++;
 									}
 
 									if (Globals.Ribbons.MainRibbon.cboTemplate.SelectedItemIndex > 0)
@@ -506,17 +495,17 @@ namespace TalvaVex
 						break;
 					}
 
-					i2++;
+					jobIndex++;
 				}
 
-				if (!val2)
+				if (!jobFound)
 				{
 					Globals.Ribbons.MainRibbon.Tabs[0].RibbonUI.ActivateTab("VPRibbon");
 					System.Windows.MessageBox.Show(ElbeZo_Office_Plugin_Library.Properties.Resources.TextSpecifiedJobIsNotAvailablePleaseClickRefresh);
 				}
 			}
 
-			return val2;
+			return jobFound;
 		}
 
 		public DataSet GetValuationsTablesFromLocalDb(int jobID)

@@ -53,9 +53,6 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
-        public string this[object rowAbsolute, object columnAbsolute, object referenceStyle, object external, object relativeTo] =>
-            get_Address(rowAbsolute, columnAbsolute, (XlReferenceStyle)referenceStyle, external, relativeTo);
-
         public object Value
         {
             get => Value2;
