@@ -7,8 +7,8 @@ namespace TalvaVex
     {
         private System.ComponentModel.IContainer components = null;
         private System.Timers.Timer lockCounter = new System.Timers.Timer();
-        private int ribbonStatusLock1;
-        private int ribbonStatusLock2;
+        private int sentStatusLock;
+        private int receivedStatusLock;
         internal MainRibbonShared shared;
 
         public MainRibbon()

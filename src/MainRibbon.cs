@@ -107,17 +107,17 @@ namespace TalvaVex
 
             if (update)
             {
-                if (ribbonStatusLock1 > 0)
+                if (sentStatusLock > 0)
                     return;
 
-                ribbonStatusLock1 = 1;
+                sentStatusLock = 1;
             }
             else
             {
-                if (ribbonStatusLock2 > 0)
+                if (receivedStatusLock > 0)
                     return;
 
-                ribbonStatusLock2 = 1;
+                receivedStatusLock = 1;
             }
 
             timer.Elapsed += (source, e) =>
@@ -133,9 +133,9 @@ namespace TalvaVex
                     shared.GetCurrentLoadingStatus(actualStatus, 8, update);
 
                     if (update)
-                        ribbonStatusLock1 = 0;
+                        sentStatusLock = 0;
                     else
-                        ribbonStatusLock2 = 0;
+                        receivedStatusLock = 0;
                 }
             };
 

@@ -9,15 +9,15 @@ namespace TalvaVex.Common
 {
     public static class DocumentHelper
     {
-        public static void SetProperties(Workbook currentWordBook, string propertyName,
+        public static void SetProperties(Workbook currentWorkbook, string propertyName,
                     string propertyValue)
         {
-            if (currentWordBook != null && currentWordBook.CustomDocumentProperties != null)
+            if (currentWorkbook != null && currentWorkbook.CustomDocumentProperties != null)
             {
                 try
                 {
                     DocumentProperties properties;
-                    properties = currentWordBook.CustomDocumentProperties;
+                    properties = currentWorkbook.CustomDocumentProperties;
                     if (properties.Count > 0)
                     {
                         bool isPresent = false;

@@ -24,17 +24,17 @@ namespace TalvaVex.Common
                 if (data.DataType == "CheckBox")
                     data.Value = ElbeZo_Office_Plugin_Library.Common.Utils.ConvertToYesNoBoolean(data.Value.ToString());
 
-                var vc = ElbeZo_Office_Plugin_Library.Common.FieldFactory.GetField(field, key, job);
+                var changedField = ElbeZo_Office_Plugin_Library.Common.FieldFactory.GetField(field, key, job);
 
-                vc.Value = data.Value;
+                changedField.Value = data.Value;
                 Globals.ThisAddIn.SetCellValue(job, data.TableName, key, field, data.Value, true);
 
                 try
                 {
-                    if (vc?.AssociatedInWordsField != null)
+                    if (changedField?.AssociatedInWordsField != null)
                     {
-                        vc.AssociatedInWordsField.Value = vc.Value.ToWords(Convert.ToInt32(job));
-                        Globals.ThisAddIn.SetCellValue(vc.AssociatedInWordsField.JobID, vc.AssociatedInWordsField.Table, vc.AssociatedInWordsField.KeyId, vc.AssociatedInWordsField.FieldName, vc.AssociatedInWordsField.Value);
+                        changedField.AssociatedInWordsField.Value = changedField.Value.ToWords(Convert.ToInt32(job));
+                        Globals.ThisAddIn.SetCellValue(changedField.AssociatedInWordsField.JobID, changedField.AssociatedInWordsField.Table, changedField.AssociatedInWordsField.KeyId, changedField.AssociatedInWordsField.FieldName, changedField.AssociatedInWordsField.Value);
                     }
                 }
                 catch (Exception e)

@@ -79,8 +79,7 @@ namespace TalvaVex.Common
 
         public static Excel.Workbook LoadRenderFile(string RenderFilePath)
         {
-            object render = RenderFilePath;
-            return Globals.ThisAddIn.Application.Workbooks.Add(render);
+            return Globals.ThisAddIn.Application.Workbooks.Add(RenderFilePath);
         }
 
       
@@ -117,18 +116,18 @@ namespace TalvaVex.Common
                 try {
                     if (namedRange.RefersToRange != null)          //Fix for named ranges removed from sheet
                     {
-                        FieldValue = Utils.ConvertToString(Utils.ConvertToString(namedRange.RefersToRange.Value));
+                        FieldValue = Utils.ConvertToString(namedRange.RefersToRange.Value);
 
-                        int row = Utils.ConvertToInt(NamedRangeNameComponents[1]);
-                        int col = Utils.ConvertToInt(NamedRangeNameComponents[2]);
+                        int controlId = Utils.ConvertToInt(NamedRangeNameComponents[1]);
+                        int fieldId = Utils.ConvertToInt(NamedRangeNameComponents[2]);
 
-                        if (row > 0 && col > 0) {
+                        if (controlId > 0 && fieldId > 0) {
                             string[] addr = namedRange.Value.Replace("=", "")
                                        .Replace("$", "")
                                        .Split('!');
 
-                            docMergeFieldsDataTable.Rows.Add(row,
-                                                             col,
+                            docMergeFieldsDataTable.Rows.Add(controlId,
+                                                             fieldId,
                                                              namedRange.Name.ToString(),
                                                              FieldValue,
                                                              addr[0],
@@ -293,8 +292,7 @@ namespace TalvaVex.Common
                 
                 foreach (var task in tasks)
                 {
-                    var wb = task;
-                    calcTasks.Remove(wb);
+                    calcTasks.Remove(task);
 
                 }
             }

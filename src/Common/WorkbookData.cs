@@ -72,16 +72,16 @@ namespace TalvaVex.Common
                 WorksheetColumns[name] = sheet.Columns.Count;
             }
 
-            foreach (Excel.Name x in Workbook.Names)
+            foreach (Excel.Name name in Workbook.Names)
             {
                 try
                 {
-                    string xkey = x.Name;
-                    if (xkey.StartsWith("AF"))
+                    string key = name.Name;
+                    if (key.StartsWith("AF"))
                     {
-                        int idd = xkey.Split('.')[1].ToInt();
-                        if (idd > highestCellID)
-                            highestCellID = idd;
+                        int controlId = key.Split('.')[1].ToInt();
+                        if (controlId > highestCellID)
+                            highestCellID = controlId;
                     }
                 }
                 catch
@@ -89,11 +89,6 @@ namespace TalvaVex.Common
                 }
 
             }
-        }
-
-        ~WorkbookData()
-        {
-            var environment = Template;
         }
 
         public void CollectChuncksNCharts() 
@@ -118,7 +113,7 @@ namespace TalvaVex.Common
         public void GetExcelChunks(int i = 1)
         {
             var subobjects = new List<SubObject>();
-            var tmpRRngs = new Dictionary<Excel.Range, SubObject>();
+            var subObjectRanges = new Dictionary<Excel.Range, SubObject>();
             try
             {
                 for (Excel.Names named = Workbook.Names;
@@ -132,19 +127,18 @@ namespace TalvaVex.Common
                         string orig = key;
                         if (!key.StartsWith("AF.") && !key.StartsWith("vpTable") && !key.StartsWith("so_")) // data field, 1st level collect
                         {
-                            Excel.Range rRng = name.RefersToRange;
-                            int cell_count = rRng.Cells.Count;
-                            int rows_count = rRng.Rows.Count;
-                            int cols_count = rRng.Columns.Count;
+                            Excel.Range range = name.RefersToRange;
+                            int rows_count = range.Rows.Count;
+                            int cols_count = range.Columns.Count;
                             if (rows_count > 500 || cols_count>63) continue;                            
-                            ExcelChunks.Add(key, rRng);
-                            ExcelChunkAndChartValues.Add(key, rRng.Cells.Cast<Excel.Range>().Select(x => x.Value2).ToList());
+                            ExcelChunks.Add(key, range);
+                            ExcelChunkAndChartValues.Add(key, range.Cells.Cast<Excel.Range>().Select(x => x.Value2).ToList());
                         }
                         else if (key.StartsWith("vpTable"))
                         {
-                            Excel.Range rRng = name.RefersToRange;
+                            Excel.Range range = name.RefersToRange;
                             key = string.Join(".", key.Split('.').Skip(2));
-                            var sheetCode = ThisAddIn.GetSheetCodeName(rRng.Worksheet);
+                            var sheetCode = ThisAddIn.GetSheetCodeName(range.Worksheet);
                             if (sheetCode.Length > 0 && !VPSoRanges.ContainsKey(sheetCode)) VPSoRanges.Add(sheetCode, new Dictionary<Excel.Range, SubObject>());
 
                             bool found = false;
@@ -153,18 +147,18 @@ namespace TalvaVex.Common
                             {
                                 if (subobjects[k].id == key.Split('.')[1])
                                 {
-                                    subobjects[k].ranges.Add(rRng);
+                                    subobjects[k].ranges.Add(range);
                                     found = true;
-                                    tmpRRngs.Add(rRng, subobjects[k]);
+                                    subObjectRanges.Add(range, subobjects[k]);
                                     break;
                                 }
                             }
                             if (!found)
                             {
                                 var subobject = new SubObject() { id = key.Split('.')[1], TblName = key.Split('.')[0].Split('X')[0] };
-                                subobject.ranges.Add(rRng);
+                                subobject.ranges.Add(range);
                                 subobjects.Add(subobject);
-                                tmpRRngs.Add(rRng, subobject);
+                                subObjectRanges.Add(range, subobject);
                             }
                         } else if (orig.StartsWith("so_")) // repeat block case
                         {
@@ -172,27 +166,27 @@ namespace TalvaVex.Common
 
                             if (!vpRanges.ContainsKey(orig))
                             {
-                                Excel.Range cellsR = name.RefersToRange.Rows[1];
-                                if (cellsR.Cells.Count > 500) continue;
+                                Excel.Range firstRow = name.RefersToRange.Rows[1];
+                                if (firstRow.Cells.Count > 500) continue;
 
-                                var rb = new WorkbookData.RepeatBlockNames() { name = orig };
+                                var block = new WorkbookData.RepeatBlockNames() { name = orig };
                                 try
                                 {
-                                    foreach (Excel.Range c in cellsR.Cells)
+                                    foreach (Excel.Range c in firstRow.Cells)
                                     {
                                         try
                                         {
-                                            string nam = c.Name.Name;
-                                            if (nam == null) nam = "";
+                                            string cellName = c.Name.Name;
+                                            if (cellName == null) cellName = "";
                                             
-                                                rb.rangeNames.Add(nam);
+                                                block.rangeNames.Add(cellName);
                                         }
                                         catch
                                         {
-                                            rb.rangeNames.Add("");
+                                            block.rangeNames.Add("");
                                         }
                                     }
-                                    vpRanges.Add(orig, rb);
+                                    vpRanges.Add(orig, block);
                                 }
                                 catch { }
                             }
@@ -215,7 +209,7 @@ namespace TalvaVex.Common
                     throw;
                 }
             }
-            foreach (var item in tmpRRngs)
+            foreach (var item in subObjectRanges)
             {
                 var sheetCode = ThisAddIn.GetSheetCodeName(item.Key.Worksheet);
                 if (sheetCode.Length > 0) VPSoRanges[sheetCode].Add(item.Key, item.Value);
@@ -238,13 +232,13 @@ namespace TalvaVex.Common
                 var number = Convert.ToInt32(DocumentHelper.ReadDocumentProperty(Workbook, "AFFieldCount"));
                 if (number == 0)
                 {
-                    foreach (Excel.Name i in Workbook.Names)
+                    foreach (Excel.Name name in Workbook.Names)
                     {
-                        var chun = i.Name.Split('.');
-                        if (chun.Length > 2)
-                            if (chun[1].ToInt() > number)
+                        var parts = name.Name.Split('.');
+                        if (parts.Length > 2)
+                            if (parts[1].ToInt() > number)
                             {
-                                number = chun[1].ToInt();
+                                number = parts[1].ToInt();
                             }
                     }
                     DocumentHelper.SetProperties(Workbook, "AFFieldCount", number.ToString());

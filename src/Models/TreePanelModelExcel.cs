@@ -56,8 +56,8 @@ namespace TalvaVex.Models
         public override List<ControlDisplayData> GetControlsDisplayData(TreeNode<VPObject> treeNode)
         {
             List<ControlDisplayData> controlsDisplay = new List<ControlDisplayData>();
-            string jobId = treeNode.Value.ID;
-            var objField = FieldFactory.GetField(jobId, base.JobId);
+            string fieldId = treeNode.Value.ID;
+            var objField = FieldFactory.GetField(fieldId, base.JobId);
             if (objField != null)
             {
                 var cells = new List<Range>();
@@ -71,7 +71,7 @@ namespace TalvaVex.Models
                 }
                 for (int i = 0; i < cells.Count; i++)
                 {
-                    Range cell = cells[i] as Range;
+                    Range cell = cells[i];
                     var displayData = new ControlDisplayData(objField.DisplayName, i, cell.Worksheet.Index);
                     controlsDisplay.Add(displayData);
                 }
