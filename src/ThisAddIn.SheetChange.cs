@@ -453,9 +453,9 @@ namespace TalvaVex
                 }
                 BulkUpdate(jobID, reportTemplateID);
 
-                foreach (var ef in removedNames)
+                foreach (var removedName in removedNames)
                 {
-                    wbData.NamedRangeValues.Remove(ef);
+                    wbData.NamedRangeValues.Remove(removedName);
                 }
             }
             catch (Exception ex)
